@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Text;
+using FocusBox.Resx;
+using System.Linq;
+
+namespace FocusBox.Store
+{
+    public class FeatureResourceInfo
+    {
+        public string Name { get; }
+        public IReadOnlyCollection<string> Descriptions { get; }
+
+        public FeatureResourceInfo()
+        {
+            Name = "No text";
+            Descriptions = new List<string> { "No text" };
+        }
+
+        public FeatureResourceInfo(string keyName, params string[] keyDescriptions)
+        {
+            if (!string.IsNullOrEmpty(keyName))
+            {
+                Name = AppResources.ResourceManager.GetString(keyName, AppResources.Culture);
+            }
+
+            Descriptions = keyDescriptions
+                .Select(x => XAMLResources.ResourceManager.GetString(x, XAMLResources.Culture))
+                .ToList();
+        }
+    }
+}

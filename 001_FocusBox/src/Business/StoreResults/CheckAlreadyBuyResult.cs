@@ -1,0 +1,9 @@
+using FocusBox.Store.DordaliaClient;
+
+namespace FocusBox.Store.StoreResults
+{
+    public class CheckAlreadyBuyResult : StoreResult
+    {
+        public PurchaseDto Purchase { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FocusBox.Store
+{
+    public class StoreStatusDto
+    {
+        public string DordaliaStoreVersion { get; set; }
+    }
+}

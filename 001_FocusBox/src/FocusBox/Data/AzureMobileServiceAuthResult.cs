@@ -1,0 +1,18 @@
+using Microsoft.WindowsAzure.MobileServices;
+using System;
+
+namespace FocusBox.Data
+{
+    public class AzureMobileServiceAuthResult
+    {
+        public AzureMobileServiceAuthResult(MobileServiceUser mobileServiceUser, Exception authException)
+        {
+            this.AuthException = authException;
+            this.MobileServiceUser = mobileServiceUser;
+        }
+
+        public Exception AuthException { get; private set; }
+        
+        public MobileServiceUser MobileServiceUser { get; private set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FocusBox.Store.DordaliaClient
+{
+    public class ProductDto
+    {
+        public string ProductId { get; set; }
+    }
+}

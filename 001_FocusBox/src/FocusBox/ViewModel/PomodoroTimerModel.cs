@@ -1,0 +1,268 @@
+using System;
+
+using FocusBox.Converters;
+using FocusBox.Data;
+using FocusBox.Dependencies;
+using FocusBox.Helpers;
+using FocusBox.Logic;
+using FocusBox.Resx;
+using Polly;
+using Xamarin.Forms;
+
+namespace FocusBox.ViewModel
+{
+    public class PomodoroTimerModel : BaseTimerModel, ITimerModel, IWithTimerState
+    {
+        public bool IsTest;
+
+        public PomodoroTimerModel()
+        {
+            IsTickSuspended = true;
+        }
+
+        #region Properties
+
+        public override string ExplainText => TimerState switch
+        {
+            TimerState.Idle => AppResources.Timer_Explain_Idle,
+            TimerState.Focused => AppResources.Timer_Explain_Focus,
+            TimerState.Packing => AppResources.Timer_Explain_Pack,
+            TimerState.Break => AppResources.Timer_Explain_Break,
+            _ => null,
+        };
+
+        public int ShortBreakStreak { get; set; } // increments after each break
+
+        #endregion
+
+        #region TimerAction Handling
+
+        /// <summary>
+        /// Either completes break or adds new one
+        /// </summary>
+        private void AdjustBreaksState()
+        {
+            if (IsTickSuspended)
+            {
+                return;
+            }
+            if (TimerState == TimerState.Break)
+            {
+                ShortBreakStreak++;
+                if (ShortBreakStreak > Settings.ShortBreaksCount)
+                {
+                    ShortBreakStreak = 0; // long break
+                }
+            }
+            else
+            {
+                IsUserBreak = false;
+            }
+        }
+
+        public void SetPage(TimerPage timerPage)
+        {
+            Page = timerPage;
+            if (timerPage == null)
+            {
+                return;
+            }
+            FirstAction = new TimerAction(timerPage);
+            SecondAction = new TimerAction(timerPage);
+        }
+
+        #endregion
+
+        #region LogicStages
+
+        public void StartTimer(TimerState timerState, DateTime startTime, double? overridenChunkLengthMinutes = null, bool isStartByUser = true)
+        {
+            AppData.RegisterSessionEvent(); // start page reload
+            var context = CurrentContext;
+
+            if (timerState == TimerState.Idle)
+            {
+                startTime -= context.IncompleteIdleTime;
+                context.IncompleteIdleTime = TimeSpan.Zero;
+            }
+
+            var initialTimerState = TimerState;
+            TimerState = timerState;
+
+            StartTime = startTime;
+            TimePassed = AppData.Now - StartTime;
+
+            if (timerState == TimerState.Focused)
+            {
+                LastFocusedTimerStart = StartTime;
+            }
+
+            AdjustBreaksState();
+
+            ChunkLength = overridenChunkLengthMinutes.HasValue
+                            ? TimeSpan.FromMinutes(overridenChunkLengthMinutes.Value)
+                            : Settings.GetChunkLength(TimerState, ShortBreakStreak);
+            OnTimerConditionsPropertyChanged();
+
+            if (TimerState == TimerState.Focused && Settings.IsSoundStartFocusEnabled)
+            {
+                App.PlaySound(SoundType.StartedFocus, IsTimerMute);
+            }
+            AppData.ScheduleNotifications(TimerState, StartTime, ChunkLength);
+
+            context.LastActivityTime = StartTime;
+            DeviceState.SetPropertiesFromTimer(this);
+            AppData.SaveLocal(null, context, null, null).
+                ContinueWith(t => isStartByUser ? AppData.PushRemoteTimerState() : AppData.PushRemoteMetaData());
+            StartChunkTick(timerState, startTime);
+
+            Page?.HandleTimerStateChange(initialTimerState, timerState);
+            DependencyService.Get<IUIHelper>().UpdateTimerServiceNotification(TimerStateToTextConverter.GetText(TimerState), TimeLeft);
+        }
+
+        // Chunk can be completed only when NoPomodoround started and possibly wasn't changed
+        private void StartChunkTick(TimerState timerState, DateTime chunkStartTime)
+        {
+            IsTickSuspended = false;
+            StartRepeatedTask(() =>
+            {
+                bool fireAgain = TimerState != TimerState.Idle
+                                 && chunkStartTime == StartTime
+                                  && !IsTickSuspended;
+                if (fireAgain)
+                {
+                    UpdateTime(timerState, chunkStartTime);
+                }
+                return fireAgain; // do not fire again if chunk completed
+            });
+        }
+
+        private void StartRepeatedTask(Func<bool> tick)
+        {
+            if (IsTest)
+            {
+                return;
+            }
+            Device.StartTimer(_startTimerDelay, tick);
+        }
+
+        public void UpdateTime(TimerState initialTimerState, DateTime startTime)
+        {
+            var currentTime = AppData.Now;
+            var calculatedTimePassed = currentTime - startTime;
+            int diff = (int)calculatedTimePassed.TotalSeconds - (int)(TimePassed.TotalSeconds);
+            if (diff < 1)
+            {
+                if (calculatedTimePassed.TotalSeconds - TimePassed.TotalSeconds > 0)
+                {
+                    return;
+                }
+            }
+            TimePassed = calculatedTimePassed;
+
+            if (TimePassed >= ChunkLength)
+            {
+                var chunkEndTime = startTime + ChunkLength;
+
+                var nextTimerState = Flow.GetNextTimerStateForTimeout(initialTimerState);
+                TimeSpan? newChunkLength = Settings.GetChunkLength(nextTimerState);
+                var timerStateChange = ResumeManager.Instance.GetStateChange(CurrentContext, DeviceState, Settings);
+                bool isNeedToAddBox = timerStateChange.ChunksToAdd.Count > 0;
+
+                AppData.RegisterSessionEvent($"isNeedToAddBox, IsResumeRuning values: {isNeedToAddBox}, {ResumeManager.Instance.IsResumeRuning}");
+                AppData.LogTracer.CollectLog($"isNeedToAddBox, IsResumeRuning values: {isNeedToAddBox}, {ResumeManager.Instance.IsResumeRuning}");
+                if (ResumeManager.Instance.IsResumeRuning & isNeedToAddBox && Settings.IsSyncDeviceStateEnabled)
+                {
+                    SuspendTick();
+
+                    AppData.RegisterSessionEvent("Return to dashboard before sync");
+                    Page?.ReturnToDashboard(false, "UpdateTime");
+                    return;
+                }
+
+
+                if (timerStateChange.ChunksToAdd.Count > 1)
+                {
+                    SuspendTick();
+
+                    AppData.RegisterSessionEvent($"Ask user to add new chunks. Count {timerStateChange.ChunksToAdd.Count}");
+                    ResumeManager.Instance.AddChunksCreatedDuringSleep(timerStateChange).GetAwaiter();
+                    StartTimer(timerStateChange.NewState, timerStateChange.NewStartTime);
+
+                    return;
+                }
+
+                var chunkData = new ChunkData(this, chunkEndTime, initialTimerState);
+
+                bool isNetworkSuccess = diff < 3; // if suspended by OS - "offline"
+                AppData.FinishChunkByTimeout(chunkData, isNetworkSuccess);
+
+                StartTimer(nextTimerState, chunkEndTime, null, false);
+            }
+            OnTimerConditionsPropertyChanged();
+            if (Device.RuntimePlatform == Device.UWP)
+            {
+                if ((int)TimeLeft.TotalSeconds == 5)
+                {
+                    AppData.CancelScheduledNotification(NotificationType.TimerState);
+                }
+            }
+
+            if ((int)TimeLeft.TotalSeconds == 120 || (int)TimeLeft.TotalSeconds == 20)
+            {
+                ResumeManager.Instance.HandleResumeFromTimer();
+            }
+        }
+
+        protected virtual void OnTimerConditionsPropertyChanged()
+        {
+            OnPropertyChanged(nameof(TimeLeft));
+            OnPropertyChanged(nameof(TimePassed));
+            OnPropertyChanged(nameof(StepTooLong));
+        }
+
+        public void StartUserBreak(double breakLength)
+        {
+            var fakeChunkForCurrentState = new ChunkData(this, AppData.Now, TimerState.Idle); // only to properly save state
+            AppData.FinishChunkByUser(fakeChunkForCurrentState, true);
+
+            ShortBreakStreak = 0;
+            IsUserBreak = true;
+            StartTimer(TimerState.Break, AppData.Now, breakLength);
+        }
+
+        #endregion
+
+        public void Reset()
+        {
+            ShortBreakStreak = 0;
+        }
+
+        public void HandleChunkComplete()
+        {
+        }
+
+
+        public TimerState GetNextTimerStateForCarousel(TimerState timerState)
+        {
+            return PomodoroFlow.Instance.GetNextTimerStateForCarousel(timerState);
+        }
+
+        public TimerState GetNextTimerStateForUserFinish(TimerState timerState)
+        {
+            return PomodoroFlow.Instance.GetNextTimerStateForUserFinish(timerState);
+        }
+
+        public TimerState GetNextTimerStateForRefusedAward()
+        {
+            return PomodoroFlow.Instance.GetNextTimerStateForRefusedAward();
+        }
+
+        public override int PlusFiveLengthMinutes => 0;
+
+        public void ResumeTick()
+        {
+            StartChunkTick(TimerState, StartTime);
+        }
+    }
+}

@@ -1,0 +1,178 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using FocusBox.Data;
+using FocusBox.Data.Todo;
+using Newtonsoft.Json;
+using Xamarin.Auth;
+using Xamarin.Forms;
+
+namespace FocusBox.Helpers
+{
+    /// <summary>
+    /// Sign in with Apple authorization provider.
+    /// </summary>
+    /// <seealso cref="FocusBox.Data.Todo.TodoProvider" />
+    public class AppleAuth : TodoProvider
+    {
+        /// <summary>
+        /// The key name
+        /// </summary>
+        public const string KeyName = "Apple";
+
+        /// <summary>
+        /// Gets the name of the List.
+        /// </summary>
+        /// <value>The name of the List.</value>
+        public override string Name => KeyName;
+
+        /// <summary>
+        /// Gets the name of the image file.
+        /// </summary>
+        /// <value>The name of the image file.</value>
+        public override string ImageFileName => "ic_apple_44.png";
+
+        /// <summary>
+        /// Gets the height of the icon for this todo provider.
+        /// </summary>
+        /// <value>The height of the image.</value>
+        public override int ImageHeight => 44;
+
+        /// <summary>
+        /// Gets the width of the icon for this todo provider.
+        /// </summary>
+        /// <value>The width of the image.</value>
+        public override int ImageWidth => 44;
+
+        protected override string ClientId => "YOUR_APPLE_SERVICE_ID";
+
+        protected override string ClientSecret => "stub";
+
+        protected override string CallbackUri => "com.quavanex.dordalia:/oauth2redirect";
+
+        protected override string AuthorizeUri => "https://auth-service.example/.auth/login/apple";
+
+        protected override string AccessTokenUri => "https://appleid.apple.com/auth/token";
+
+        protected override string Scope => string.Empty;
+
+        public AppleAuthorizationException AuthorizationException { get; private set; }
+
+        protected override string AccessTokenParameterName => "token";
+
+        protected override string ListsUri => string.Empty;
+
+        protected override string TasksUriScheme => string.Empty;
+
+        protected override Task<System.Collections.Generic.IEnumerable<TodoList>> GetLists(CancellationToken cancellationToken)
+            => null;
+
+        protected override Task<System.Collections.Generic.IEnumerable<TodoItem>> GetTasks(string listId, CancellationToken cancellationToken, DateTime? maxDueDate = null)
+            => null;
+
+        protected override string TaskUpdateUriScheme => string.Empty;
+
+        protected override bool IsReopenReccuringTaskEnabled => false;
+
+        /// <summary>
+        /// Creates the azure authenticator.
+        /// </summary>
+        /// <returns>AzureAuthenticatorWithParams.</returns>
+        protected AzureAuthenticatorWithParams CreateAzureAuthenticator()
+        {
+            return new AzureAuthenticatorWithParams(
+                clientId: ClientId,
+                clientSecret: ClientSecret,
+                scope: Scope,
+                authorizeUri: new Uri(AuthorizeUri),
+                redirectUri: new Uri(CallbackUri),
+                accessTokenUri: new Uri(AccessTokenUri),
+                getUsernameAsync: null,
+                isUsingNativeUI: false,
+                loginParams: new System.Collections.Generic.Dictionary<string, string>()
+                {
+                    {"post_login_redirect_url", "com.quavanex.dordalia%3A%2Foauth2redirect"},
+                }
+                );
+        }
+
+        internal override async Task<T> TryAuthorizeApplication<T>(Func<Task<T>> onAuthComplete)
+        {
+            var tcs = new TaskCompletionSource<T>();
+            var authenticator = CreateAzureAuthenticator();
+            authenticator.Error += (sender, args) =>
+            {
+                // If an error occurs, the user is not signed in.
+                AuthorizationException = args.Exception;
+                Debug.WriteLine("AzureAD Auth Error: " + AuthorizationException);
+                tcs.TrySetResult(null);
+            };
+            authenticator.AuthCompleted += async (sender, args) =>
+            {
+                if (args.IsAuthenticated)
+                {
+                    if (CanSaveCredentials)
+                    {
+                        if (!await TrySaveAccountAsync(args.Account))
+                        {
+                            EnabledForUser = false;
+                            tcs.TrySetException(new Exception("Failed to save account"));
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        Accounts?.AddOrUpdate(args.Account);
+                    }
+
+                    T locked = null;
+                    try
+                    {
+                        EnabledForUser = true;
+                        locked = await onAuthComplete();
+                    }
+                    catch (Exception ex)
+                    {
+                        EnabledForUser = false;
+                        if (args.Account != null)
+                            Accounts.Delete(args.Account, Service.RawServiceId);
+                        FileLogger.Instance.LogError(ex);
+                        tcs.TrySetException(ex);
+                    }
+
+                    if (locked != null)
+                        tcs.TrySetResult(locked);
+                }
+                else
+                {
+                    // The user cancelled
+                    tcs.SetResult(null);
+                }
+            };
+            await Task.Delay(1000);
+            await OpenAuthUrl(authenticator);
+            return await tcs.Task;
+        }
+
+        protected override Task<bool> CompleteTask(TodoItem todoItem, CancellationToken cancellationToken)
+            => Task.FromResult(true);
+
+        protected override Task<bool> ReopenTask(TodoItem todoItem, CancellationToken cancellationToken)
+            => Task.FromResult(true);
+
+        /// <summary>
+        /// Gets the complete task request.
+        /// </summary>
+        /// <param name="todoItem">The todo item.</param>
+        /// <returns>OAuth2RequestAdvanced.</returns>
+        protected override OAuth2RequestAdvanced GetCompleteTaskRequest(TodoItem todoItem) => null;
+
+        /// <summary>
+        /// Gets the reopen task request.
+        /// </summary>
+        /// <param name="todoItem">The todo item.</param>
+        /// <returns>OAuth2RequestAdvanced.</returns>
+        protected override OAuth2RequestAdvanced GetReopenTaskRequest(TodoItem todoItem) => null;
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using FocusBox.Dependencies;
+using FocusBox.Helpers;
+using Microsoft.Azure.Mobile.Client;
+using Xamarin.Forms;
+
+namespace FocusBox.Data
+{
+    class FocusBoxDatabaseAppleAuth : FocusBoxDatabase
+    {
+        public FocusBoxDatabaseAppleAuth()
+            : base("https://backend-test.example")
+        {
+            MobileServiceAuthenticationProvider = MobileServiceAuthenticationProviderExtended.Apple;
+        }
+
+        protected override async Task<AzureMobileServiceAuthResult> TryAuthenticate(
+            IDictionary<string, string> parameters)
+        {
+            var appleAuth = new AppleAuth();
+            return await appleAuth.TryAuthorizeApplication<AzureMobileServiceAuthResult>(() => null);
+        }
+
+        public override async Task<AuthorizationResult> Authenticate()
+        {
+            var result = await base.Authenticate();
+            SetAuthCredential();
+            return result;
+        }
+
+        protected override async Task TryRefreshUserAuthToken()
+        {
+            await Task.CompletedTask;
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using FocusBox.Dependencies;
+using Android.Media;
+using System;
+using Android.App;
+using Xamarin.Forms;
+
+namespace FocusBox.Droid.Dependencies
+{
+    public class PlatformSoundPlayer : IPlatformSoundPlayer
+    {
+        private readonly MediaPlayer mediaPlayer;
+
+        public PlatformSoundPlayer()
+        {
+            mediaPlayer = new MediaPlayer();
+        }
+
+        public void PlaySound(string resourceName)
+        {
+            try
+            {
+                if (resourceName == null || mediaPlayer == null)
+                {
+                    return;
+                }
+
+                string filenameWithoutExtension = resourceName;
+                var assetsFd = Android.App.Application.Context.Assets.OpenFd("audio/" + filenameWithoutExtension);
+
+                mediaPlayer.Reset();
+
+                var length = Math.Max(assetsFd.Length, assetsFd.DeclaredLength);
+                
+                if (length <= 0)
+                {
+                    throw new Exception("Can't play sound. Length is empty");
+                }
+
+                if(assetsFd.Length != assetsFd.DeclaredLength)
+                {
+                    var ex = new Exception($"Investigation. PlaySound. {resourceName}.mp3_Length_Mismatch_{assetsFd.Length}_{assetsFd.DeclaredLength}");
+                    (global::Xamarin.Forms.Application.Current as App)?.LogError(ex);
+                    return;
+                }
+
+                mediaPlayer.SetDataSource(assetsFd.FileDescriptor, assetsFd.StartOffset, length);
+                mediaPlayer.Prepare();
+
+                mediaPlayer.Prepared += (s, e) =>
+                {
+                    mediaPlayer.Start();
+                };
+            }
+            catch (Exception ex)
+            {
+                (global::Xamarin.Forms.Application.Current as App)?.LogError(ex);
+            }
+        }
+    }
+}
