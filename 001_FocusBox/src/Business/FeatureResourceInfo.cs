@@ -16,14 +16,14 @@ namespace FocusBox.Store
             Descriptions = new List<string> { "No text" };
         }
 
-        public FeatureResourceInfo(string keyName, params string[] keyDescriptions)
+        public FeatureResourceInfo(string nameResourceKey, params string[] descriptionResourceKeys)
         {
-            if (!string.IsNullOrEmpty(keyName))
+            if (!string.IsNullOrEmpty(nameResourceKey))
             {
-                Name = AppResources.ResourceManager.GetString(keyName, AppResources.Culture);
+                Name = AppResources.ResourceManager.GetString(nameResourceKey, AppResources.Culture);
             }
 
-            Descriptions = keyDescriptions
+            Descriptions = descriptionResourceKeys
                 .Select(x => XAMLResources.ResourceManager.GetString(x, XAMLResources.Culture))
                 .ToList();
         }

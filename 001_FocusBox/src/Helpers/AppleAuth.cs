@@ -75,6 +75,17 @@ namespace FocusBox.Helpers
 
         protected override bool IsReopenReccuringTaskEnabled => false;
 
+        private bool CanSaveCredentials => true;
+
+        private bool EnabledForUser { get; set; }
+
+        private Task<bool> TrySaveAccountAsync(Account account)
+        {
+            OAuth2Account = account;
+            storage.StoreOAuth2Account(account, Name);
+            return Task.FromResult(true);
+        }
+
         /// <summary>
         /// Creates the azure authenticator.
         /// </summary>
@@ -85,12 +96,12 @@ namespace FocusBox.Helpers
                 clientId: ClientId,
                 clientSecret: ClientSecret,
                 scope: Scope,
-                authorizeUri: new Uri(AuthorizeUri),
-                redirectUri: new Uri(CallbackUri),
-                accessTokenUri: new Uri(AccessTokenUri),
+                authorizeUrl: new Uri(AuthorizeUri),
+                redirectUrl: new Uri(CallbackUri),
+                accessTokenUrl: new Uri(AccessTokenUri),
                 getUsernameAsync: null,
                 isUsingNativeUI: false,
-                loginParams: new System.Collections.Generic.Dictionary<string, string>()
+                additionalParams: new System.Collections.Generic.Dictionary<string, string>()
                 {
                     {"post_login_redirect_url", "com.quavanex.dordalia%3A%2Foauth2redirect"},
                 }
@@ -104,9 +115,9 @@ namespace FocusBox.Helpers
             authenticator.Error += (sender, args) =>
             {
                 // If an error occurs, the user is not signed in.
-                AuthorizationException = args.Exception;
+                AuthorizationException = new AppleAuthorizationException(args.Message, args.Exception);
                 Debug.WriteLine("AzureAD Auth Error: " + AuthorizationException);
-                tcs.TrySetResult(null);
+                tcs.TrySetResult(default);
             };
             authenticator.AuthCompleted += async (sender, args) =>
             {
@@ -123,10 +134,10 @@ namespace FocusBox.Helpers
                     }
                     else
                     {
-                        Accounts?.AddOrUpdate(args.Account);
+                        storage.StoreOAuth2Account(args.Account, Name);
                     }
 
-                    T locked = null;
+                    T locked = default;
                     try
                     {
                         EnabledForUser = true;
@@ -136,7 +147,7 @@ namespace FocusBox.Helpers
                     {
                         EnabledForUser = false;
                         if (args.Account != null)
-                            Accounts.Delete(args.Account, Service.RawServiceId);
+                            storage.DeleteOAuth2Account(Name);
                         FileLogger.Instance.LogError(ex);
                         tcs.TrySetException(ex);
                     }
@@ -147,7 +158,7 @@ namespace FocusBox.Helpers
                 else
                 {
                     // The user cancelled
-                    tcs.SetResult(null);
+                    tcs.SetResult(default);
                 }
             };
             await Task.Delay(1000);

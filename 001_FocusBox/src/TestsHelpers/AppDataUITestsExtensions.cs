@@ -33,7 +33,7 @@ namespace FocusBox.TestsHelpers
             AppData.CurrentTimeOffset += TimeSpan.FromSeconds(addSeconds);
             Task.Run(() =>
             {
-                if (timer.TimerState != Data.ChunkType.NotStarted)
+                if (timer.TimerState != Data.TimerState.NotActive)
                 {
                     appData.ScheduleNotifications(timer.TimerState, timer.StartTime, timer.ChunkLength);
                     var timeLeft = timer.TimeLeft;

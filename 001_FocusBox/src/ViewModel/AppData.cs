@@ -85,6 +85,8 @@ namespace FocusBox.ViewModel
         internal bool IsAppSyncRunning => Dashboard.IsSyncRunning || ResumeManager.Instance.IsResumeRuning;
 
         internal bool IsTimerWhithoutBreaksEnabledFromStore { get; set; } = true;
+
+        public bool IsInternetConnected => Connectivity.NetworkAccess == NetworkAccess.Internet;
         #endregion
 
         public AppData(
@@ -670,6 +672,8 @@ namespace FocusBox.ViewModel
             RegisterSessionEvent($"SaveLocal finish: chunk {chunk != null}; context {context != null}; todoItem {todoItem != null}; step {step != null};");
         }
 
+        public Task SaveLocal(ContextModel localContext) => SaveLocal(null, localContext);
+
         public ContextModel GetContextById(string contextId)
         {
             var context = Dashboard.FocusContexts.FirstOrDefault(x => x.Id.Equals(contextId, StringComparison.InvariantCultureIgnoreCase));
@@ -702,7 +706,7 @@ namespace FocusBox.ViewModel
             if (DeviceState.IsModifying)
                 return;
 
-            if (Timer.TimerState != TimerState.Idle)
+            if (Timer.TimerState != TimerState.NotActive)
             {
                 return;
             }

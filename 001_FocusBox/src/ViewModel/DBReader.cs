@@ -52,7 +52,7 @@ namespace FocusBox.ViewModel
         public static async Task<List<ContextModel>> GetContexts(this IFocusBoxDatabase database,
             DashboardModel dashboard)
         {
-            AppData.RegisterSessionEvent(methodName: "GetContexts");
+            AppData.RegisterSessionEvent(callerMemberName: "GetContexts");
             var contexts = await database.GetAllContexts();
             if (contexts.Count == 0)
             {

@@ -5,6 +5,7 @@ using Android.Media;
 using Android.OS;
 
 using FocusBox.Data;
+using Context = Android.Content.Context;
 using FocusBox.Dependencies;
 
 using System;
@@ -34,7 +35,7 @@ namespace FocusBox.Droid.Helpers
 			notificationManager.Notify(notificationId, notification);
 		}
 
-		internal static Notification.Builder BuildNotification(Context context, string title, string message, NotificationType notificationType)
+		internal static Notification.Builder BuildNotification(Context context, string title, string message, NotificationType notificationType = NotificationType.ZeroTime)
 		{
 			// Pass on the tap to our app by creating a new Intent
 			var intent = new Intent("android.intent.action.CLICK"); 

@@ -10,7 +10,7 @@ namespace FocusBox.Data
     public class FocusBoxDatabasePKCEAuthFlow : FocusBoxDatabase
     {
         public FocusBoxDatabasePKCEAuthFlow()
-            : base("https://backend.example")
+            : base(Startup.ServiceProvider.GetService<Microsoft.Extensions.Configuration.IConfiguration>()["BackendUrl"])
         {
         }
 
@@ -19,7 +19,7 @@ namespace FocusBox.Data
         {
             return await DependencyService
                 .Get<IAuthenticator>()
-                .Authenticate(MobileServiceClient, MobileServiceAuthenticationProvider, parameters);
+                .Authenticate(MobileServiceClient, (Microsoft.WindowsAzure.MobileServices.MobileServiceAuthenticationProvider)MobileServiceAuthenticationProvider, parameters);
         }
     }
 }

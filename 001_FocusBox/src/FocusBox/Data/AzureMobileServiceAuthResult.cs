@@ -5,7 +5,7 @@ namespace FocusBox.Data
 {
     public class AzureMobileServiceAuthResult
     {
-        public AzureMobileServiceAuthResult(MobileServiceUser mobileServiceUser, Exception authException)
+        public AzureMobileServiceAuthResult(MobileServiceUser mobileServiceUser, Exception authException = null)
         {
             this.AuthException = authException;
             this.MobileServiceUser = mobileServiceUser;

@@ -16,7 +16,7 @@ namespace FocusBox.Store
         public DordaliaStoreClient()
         {
             httpClient = new HttpClient(AuthHandler.Instance);
-            httpClient.BaseAddress = new System.Uri("https://store.example");
+            httpClient.BaseAddress = new System.Uri(Startup.ServiceProvider.GetService<Microsoft.Extensions.Configuration.IConfiguration>()["StoreUrl"]);
             httpClient.DefaultRequestHeaders.Add("X-ZUMO-AUTH", DeviceParameters.AuthToken);
         }
 

@@ -35,6 +35,7 @@ namespace FocusBox
 			{
 				c.AddCommandLine(new string[] { $"ContentRoot={FileSystem.AppDataDirectory}" });
 				c.AddJsonStream(stream);
+				c.AddEnvironmentVariables("FOCUSBOX_");
 			})
 			.ConfigureServices((c, x) =>
 			{
@@ -56,7 +57,7 @@ namespace FocusBox
 
 			services.AddHttpClient("DordaliaUrl", client =>
 			{
-				client.BaseAddress = new Uri("https://www.focusstore.example");
+				client.BaseAddress = new Uri(ctx.Configuration["DordaliaUrl"]);
 			}).AddTransientHttpErrorPolicy(builder =>
 			   builder.WaitAndRetryAsync(new[]
 			   {
@@ -68,7 +69,7 @@ namespace FocusBox
 
 			services.AddHttpClient("ZbbServiceUrl", client =>
 			{
-				client.BaseAddress = new Uri("https://webservice.example");
+				client.BaseAddress = new Uri(ctx.Configuration["ZbbServiceUrl"]);
 			}).AddTransientHttpErrorPolicy(builder =>
 				builder.WaitAndRetryAsync(new[]
 				{

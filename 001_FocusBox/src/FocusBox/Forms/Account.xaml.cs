@@ -29,6 +29,7 @@ namespace FocusBox
         private string storeLink;
 
         private List<View> providerButtonList;
+        private string MicrosoftAccountTitle = "Microsoft", GoogleTitle = "Google", TwitterTitle = "Twitter", FacebookTitle = "Facebook";
 
         public AccountPage()
         {

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using FocusBox.Data;
+using Context = Android.Content.Context;
 using Xamarin.Forms;
 
 namespace FocusBox.Droid.Dependencies

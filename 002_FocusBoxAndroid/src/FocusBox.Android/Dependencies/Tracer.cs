@@ -30,8 +30,8 @@ namespace FocusBox.Droid.Dependencies
             Bundle b = new Bundle();
             foreach (var item in parameters)
             {
-                b.PutString(Firebase.Analytics.FirebaseAnalytics.Param.ItemId, item.Key);
-                b.PutString(Firebase.Analytics.FirebaseAnalytics.Param.ItemName, item.Value);
+                b.PutString(global::Firebase.Analytics.FirebaseAnalytics.Param.ItemId, item.Key);
+                b.PutString(global::Firebase.Analytics.FirebaseAnalytics.Param.ItemName, item.Value);
             }
             MainActivity.FirebaseAnalytics.LogEvent(eventName, b);
         }

@@ -28,13 +28,13 @@ namespace FocusBox.Store.DordaliaClient
                 {
                     switch (ProductLifeTime.Value)
                     {
-                        case ProductLifeTime.Week:
+                        case Store.ProductLifeTime.Week:
                             return StartLifeTimeDateUtc.Value.AddDays(ProductLifeTimeValue.Value * 7);
-                        case ProductLifeTime.Month:
+                        case Store.ProductLifeTime.Month:
                             return StartLifeTimeDateUtc.Value.AddMonths(ProductLifeTimeValue.Value);
-                        case ProductLifeTime.Year:
+                        case Store.ProductLifeTime.Year:
                             return StartLifeTimeDateUtc.Value.AddYears(ProductLifeTimeValue.Value);
-                        case ProductLifeTime.None:
+                        case Store.ProductLifeTime.None:
                             return null;
                         default:
                             throw new NotSupportedException($"ProductLifeTime: {ProductLifeTime.Value}");

@@ -11,7 +11,7 @@ namespace FocusBox.Data
     class FocusBoxDatabaseAppleAuth : FocusBoxDatabase
     {
         public FocusBoxDatabaseAppleAuth()
-            : base("https://backend-test.example")
+            : base(Startup.ServiceProvider.GetService<Microsoft.Extensions.Configuration.IConfiguration>()["BackendTestUrl"])
         {
             MobileServiceAuthenticationProvider = MobileServiceAuthenticationProviderExtended.Apple;
         }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Android.Content;
 using Android.BillingClient.Api;
 using FocusBox.Data;
+using Context = Android.Content.Context;
 using FocusBox.Dependencies;
 using FocusBox.Droid.Helpers;
 using FocusBox.Helpers;
@@ -189,7 +190,7 @@ namespace FocusBox.Droid.Dependencies
 
         private List<PurchaseStore> ConvertPurchase(List<Purchase> purchaseList)
         {
-            return purchaseList.Where(x => x.PurchaseState == PurchaseState.Purchased).Select(x =>
+            return purchaseList.Where(x => x.PurchaseState == Android.BillingClient.Api.PurchaseState.Purchased).Select(x =>
             {
 
                 string productKey = BasePurchaseManager.GetProductKeyBySkuList(x.Skus, StoreType);

@@ -74,7 +74,7 @@ namespace FocusBox.Controls.Dashboard {
                         .Where(x =>
                         {
                             IsTodayAndOverdueTasks = Context.TodoBindings.Any(binding => binding.IsTodayAndOverdueTasks && binding.ProviderKeyName.Equals(x.ProviderKeyName, StringComparison.CurrentCultureIgnoreCase));
-                            return !IsTodayAndOverdueTasks || (x.DueDate.HasValue && x.DueDate.Value.Date <= AppData.Now.Date);
+                            return !IsTodayAndOverdueTasks || (x.DueDate.HasValue && x.DueDate.Value.Date <= FocusBox.ViewModel.AppData.Now.Date);
                         })
                         .OrderBy(x => !x.DueDate.HasValue)
                         .ThenBy(x => x.DueDate)
@@ -181,7 +181,7 @@ namespace FocusBox.Controls.Dashboard {
 
         private void OnConnectTodo(object sender, EventArgs e)
         {
-            Navigation.PushAsync(new FocusBox.Controls.Dashboard.TodoBindingsPage(Context));
+            Navigation.PushAsync(new FocusBox.TodoBindingsPage(Context));
         }
 
         private void OnEdit(object sender, EventArgs e)

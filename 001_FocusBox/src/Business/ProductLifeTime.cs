@@ -1,0 +1,10 @@
+namespace FocusBox.Store
+{
+    public enum ProductLifeTime
+    {
+        None,
+        Week,
+        Month,
+        Year
+    }
+}

@@ -1,0 +1,8 @@
+namespace FocusBox.Store
+{
+    public enum PurchaseState
+    {
+        Expired,
+        Purchased
+    }
+}

@@ -1,0 +1,14 @@
+namespace FocusBox.Store
+{
+    public enum PurchaseStatus
+    {
+        Undefined,
+        Success,
+        Successed = Success,
+        AlreadyPurchased,
+        Waiting,
+        Error,
+        Canceled,
+        ConsumeFailed
+    }
+}

@@ -1,0 +1,10 @@
+namespace FocusBox.Store
+{
+    public enum StoreType
+    {
+        MicrosoftStore,
+        GooglePlay,
+        AppleStore,
+        WebStore
+    }
+}

@@ -1,0 +1,11 @@
+namespace FocusBox.Data
+{
+    public enum AuthorizationResult
+    {
+        InProgress,
+        Successful,
+        Success = Successful,
+        UnfinishedAuthorization,
+        Failure
+    }
+}

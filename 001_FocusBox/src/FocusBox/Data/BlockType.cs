@@ -1,0 +1,9 @@
+namespace FocusBox.Data
+{
+    public enum BlockType
+    {
+        None,
+        Loading,
+        Syncing
+    }
+}

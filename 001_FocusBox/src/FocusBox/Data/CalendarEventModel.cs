@@ -1,0 +1,6 @@
+namespace FocusBox.Data
+{
+    public class CalendarEventModel
+    {
+    }
+}

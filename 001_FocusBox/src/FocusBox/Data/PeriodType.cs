@@ -1,0 +1,12 @@
+namespace FocusBox.Data
+{
+    public enum PeriodType
+    {
+        Day,
+        ThreeHours,
+        Week,
+        Month,
+        Year,
+        Total
+    }
+}

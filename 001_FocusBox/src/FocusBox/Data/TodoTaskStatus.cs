@@ -1,0 +1,8 @@
+namespace FocusBox.Data
+{
+    public enum TodoTaskStatus
+    {
+        NotStarted,
+        Completed
+    }
+}

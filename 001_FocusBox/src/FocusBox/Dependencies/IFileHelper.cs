@@ -1,0 +1,9 @@
+namespace FocusBox.Dependencies
+{
+    public interface IFileHelper
+    {
+        string GetAbsoluteFilePath(string filename);
+
+        string GetExceptionsPath();
+    }
+}

@@ -1,0 +1,7 @@
+namespace FocusBox.Dependencies
+{
+    public interface IPlatformSoundPlayer
+    {
+        void PlaySound(string resourceName);
+    }
+}

@@ -1,0 +1,7 @@
+namespace FocusBox.Dependencies
+{
+    public interface ITitleBarConfigurator
+    {
+        void SetBackgroundColor(byte a, byte r, byte g, byte b);
+    }
+}

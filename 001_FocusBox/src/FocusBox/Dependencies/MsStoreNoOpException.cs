@@ -1,0 +1,11 @@
+using System;
+
+namespace FocusBox.Exceptions
+{
+    public class MsStoreNoOpException : Exception
+    {
+        public MsStoreNoOpException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Threading.Tasks;
+using FocusBox.Controls;
+using FocusBox.Data;
+using FocusBox.ViewModel;
+using Xamarin.Forms;
+
+namespace FocusBox
+{
+    public class BasePageWithUIBlocker : ContentPage
+    {
+        private BlockUIFrame _blockUIFrame;
+
+        public AppData AppData => (Application.Current as App)?.AppData;
+
+        public virtual void BlockUI(BlockType blockType)
+        {
+            if (_blockUIFrame == null)
+            {
+                _blockUIFrame = new BlockUIFrame();
+                var content = Content;
+                Content = null;
+                var grid = new Grid();
+                if (content != null)
+                {
+                    grid.Children.Add(content);
+                }
+                grid.Children.Add(_blockUIFrame);
+                Content = grid;
+            }
+
+            _blockUIFrame.BlockType = blockType;
+        }
+
+        public virtual void UnblockUI(BlockType blockType)
+        {
+            if (_blockUIFrame != null && _blockUIFrame.BlockType == blockType)
+            {
+                _blockUIFrame.BlockType = BlockType.None;
+            }
+        }
+
+        public async Task PopPageFromNonEmptyNavigationStack()
+        {
+            if (Navigation.NavigationStack.Count > 0)
+            {
+                await Navigation.PopAsync();
+            }
+        }
+
+        public async Task SaveSettings(BlockType blockType)
+        {
+            BlockUI(blockType);
+            try
+            {
+                await AppData.UpdateSettingsLocal();
+                await AppData.PushRemoteMetaData();
+            }
+            finally
+            {
+                UnblockUI(blockType);
+            }
+        }
+
+        protected virtual async void OnSaveSettings(object sender, EventArgs e)
+        {
+            await SaveSettings(BlockType.Syncing);
+            await PopPageFromNonEmptyNavigationStack();
+        }
+    }
+}

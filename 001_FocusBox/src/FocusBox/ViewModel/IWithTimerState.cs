@@ -1,0 +1,9 @@
+using FocusBox.Data;
+
+namespace FocusBox.ViewModel
+{
+    public interface IWithTimerState
+    {
+        TimerState TimerState { get; }
+    }
+}

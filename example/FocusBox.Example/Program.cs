@@ -1,0 +1,196 @@
+// The device's part: boots the Android stand-in with a data folder, starts the backend stand-in on 127.0.0.1, launches
+// MainActivity, prints the current page and takes commands from standard input (see README.md).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.App;
+using Plugin.Segmented.Control;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+
+namespace FocusBox.Example
+{
+    public static class Program
+    {
+        static readonly string[] UrlSettings =
+        {
+            "BackendUrl", "BackendTestUrl", "DordaliaUrl", "StoreUrl", "ZbbServiceUrl", "GoogleAuthUrl", "GoogleTokenUrl",
+            "GoogleTasksApiUrl", "MicrosoftLoginUrl", "MicrosoftGraphUrl", "TodoistAuthUrl", "TodoistApiUrl"
+        };
+
+        static TaskCompletionSource<bool> pendingAlert;
+
+        public static int Main(string[] args)
+        {
+            int dataArg = Array.IndexOf(args, "--data");
+            string data = Path.GetFullPath(dataArg >= 0 && dataArg + 1 < args.Length ? args[dataArg + 1] : "focusbox-data");
+            Directory.CreateDirectory(data);
+
+            using var backend = Backend.Program.Start("http://127.0.0.1:0", Path.Combine(data, "backend"));
+            foreach (string key in UrlSettings)
+                Environment.SetEnvironmentVariable("FOCUSBOX_" + key, backend.Url);
+
+            DeviceHost.AlertHandler = (page, title, message, accept, cancel) =>
+            {
+                pendingAlert = new TaskCompletionSource<bool>();
+                Console.WriteLine($"ALERT {title}: {message} [accept: {accept ?? "-"}] [cancel: {cancel ?? "-"}]");
+                return pendingAlert.Task;
+            };
+
+            AndroidDevice.Boot(Path.Combine(data, "app"));
+            AndroidDevice.Launch<FocusBox.Droid.MainActivity>();
+            Settle(1500);
+            Show();
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                string[] parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0)
+                    continue;
+                try
+                {
+                    if (!Execute(parts))
+                        break;
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error: " + ex.Message);
+                }
+            }
+            AndroidDevice.Pause();
+            AndroidDevice.Stop();
+            Settle(500);
+            return 0;
+        }
+
+        static bool Execute(string[] parts)
+        {
+            string arg = parts.Length > 1 ? string.Join(" ", parts.Skip(1)) : null;
+            switch (parts[0])
+            {
+                case "quit":
+                    return false;
+                case "show":
+                    break;
+                case "tap":
+                    Console.WriteLine(DeviceHost.Tap(Find(arg)) ? "tapped" : "nothing to tap there");
+                    break;
+                case "type":
+                    DeviceHost.Run(() =>
+                    {
+                        var element = Find(parts[1]);
+                        if (element is Entry entry)
+                        {
+                            entry.Text = parts.Length > 2 ? parts[2] : "";
+                            entry.SendCompleted();
+                        }
+                        else
+                            ((SearchBar)element).Text = parts.Length > 2 ? parts[2] : "";
+                    });
+                    break;
+                case "toggle":
+                    DeviceHost.Run(() => { var s = (Switch)Find(parts[1]); s.IsToggled = !s.IsToggled; });
+                    break;
+                case "pick":
+                    DeviceHost.Run(() =>
+                    {
+                        int index = int.Parse(parts[2]);
+                        var element = Find(parts[1]);
+                        if (element is SegmentedControl segmented)
+                            segmented.SelectedSegment = index;
+                        else
+                            ((Picker)element).SelectedIndex = index;
+                    });
+                    break;
+                case "back":
+                    Console.WriteLine(DeviceHost.Back() ? "back" : "nothing to go back to");
+                    break;
+                case "accept":
+                case "cancel":
+                    var alert = Interlocked.Exchange(ref pendingAlert, null);
+                    if (alert == null)
+                        Console.WriteLine("no alert shown");
+                    else
+                        alert.TrySetResult(parts[0] == "accept");
+                    break;
+                case "wait":
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg ?? "1")));
+                    break;
+                case "notifications":
+                    foreach (var n in AndroidDevice.Notifications)
+                        Console.WriteLine("notification " + n);
+                    foreach (var a in AndroidDevice.Alarms)
+                        Console.WriteLine("alarm " + a);
+                    return true;
+                default:
+                    Console.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, quit");
+                    return true;
+            }
+            Settle(400);
+            Show();
+            return true;
+        }
+
+        // Lets the main thread finish what the last command queued.
+        static void Settle(int milliseconds)
+        {
+            Thread.Sleep(milliseconds);
+            DeviceHost.Run(() => { });
+        }
+
+        static IEnumerable<(Element element, int depth)> Visible(Element element, int depth)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+                yield break;
+            yield return (element, depth);
+            foreach (var child in DeviceHost.ChildrenOf(element))
+                foreach (var item in Visible(child, depth + 1))
+                    yield return item;
+        }
+
+        static Element Find(string nameOrText)
+        {
+            var page = DeviceHost.Run(() => DeviceHost.CurrentPage);
+            var all = DeviceHost.Run(() => Visible(page, 0).Select(x => x.element).ToList());
+            return all.FirstOrDefault(e => e.StyleId == nameOrText)
+                ?? all.FirstOrDefault(e => string.Equals(Text(e), nameOrText, StringComparison.OrdinalIgnoreCase))
+                ?? all.FirstOrDefault(e => Text(e)?.Contains(nameOrText, StringComparison.OrdinalIgnoreCase) == true)
+                ?? throw new InvalidOperationException($"nothing named or showing \"{nameOrText}\"");
+        }
+
+        static string Text(Element e) => e switch
+        {
+            Label label when label.FormattedText != null => string.Concat(label.FormattedText.Spans.Select(s => s.Text)),
+            Label label => label.Text,
+            Entry entry => string.IsNullOrEmpty(entry.Text) ? entry.Placeholder : entry.Text,
+            SearchBar search => search.Text,
+            Switch toggle => toggle.IsToggled ? "[on]" : "[off]",
+            Picker picker => "[" + picker.SelectedItem + "]",
+            Image image when image.GestureRecognizers.Count > 0 => "<" + (image.Source as FileImageSource)?.File + ">",
+            _ => null
+        };
+
+        static void Show()
+        {
+            DeviceHost.Run(() =>
+            {
+                var page = DeviceHost.CurrentPage;
+                Console.WriteLine($"=== {page?.GetType().Name} {page?.Title}");
+                if (page == null)
+                    return;
+                foreach (var (element, depth) in Visible(page, 0))
+                {
+                    string text = Text(element);
+                    if (string.IsNullOrWhiteSpace(text) && !(element.StyleId != null && element is View v && v.GestureRecognizers.Count > 0))
+                        continue;
+                    string name = element.StyleId != null ? $"[{element.StyleId}] " : "";
+                    Console.WriteLine(new string(' ', Math.Min(depth, 12)) + name + text?.Replace('\n', ' '));
+                }
+            });
+        }
+    }
+}

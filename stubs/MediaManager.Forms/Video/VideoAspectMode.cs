@@ -1,0 +1,10 @@
+// Stand-in for MediaManager (not served here): VideoAspectMode.
+namespace MediaManager.Video
+{
+    public enum VideoAspectMode
+    {
+        None,
+        AspectFit,
+        AspectFill
+    }
+}

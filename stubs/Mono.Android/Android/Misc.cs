@@ -1,0 +1,96 @@
+// Stand-in for Mono.Android (not served here): Android.Media, Graphics, Net, Util and Views, only what the app calls.
+// The device has no speaker and no screen: MediaPlayer plays nothing, Window only remembers its status bar colour.
+using System;
+
+namespace Android.Media
+{
+	public class MediaPlayer : Java.Lang.Object
+	{
+		public event EventHandler Prepared;
+
+		public bool IsPlaying { get; private set; }
+
+		public void Reset() => IsPlaying = false;
+
+		public void SetDataSource(Java.IO.FileDescriptor fd, long offset, long length)
+		{
+		}
+
+		// Synchronous prepare: Android raises Prepared only for PrepareAsync.
+		public void Prepare()
+		{
+		}
+
+		public void PrepareAsync() => Prepared?.Invoke(this, EventArgs.Empty);
+
+		public void Start() => IsPlaying = true;
+	}
+
+	public class AudioAttributes : Java.Lang.Object
+	{
+	}
+}
+
+namespace Android.Graphics
+{
+	public struct Color
+	{
+		public Color(byte r, byte g, byte b) : this(r, g, b, 255) { }
+
+		public Color(byte r, byte g, byte b, byte a)
+		{
+			R = r;
+			G = g;
+			B = b;
+			A = a;
+		}
+
+		public byte R { get; }
+		public byte G { get; }
+		public byte B { get; }
+		public byte A { get; }
+
+		public int ToArgb() => (A << 24) | (R << 16) | (G << 8) | B;
+	}
+}
+
+namespace Android.Net
+{
+	public sealed class Uri : Java.Lang.Object
+	{
+		readonly string value;
+
+		Uri(string value)
+		{
+			this.value = value;
+		}
+
+		public static Uri Parse(string uriString) => new Uri(uriString);
+
+		public string Scheme => value.IndexOf(':') is int i && i > 0 ? value.Substring(0, i) : null;
+
+		public override string ToString() => value;
+	}
+}
+
+namespace Android.Util
+{
+	public static class Log
+	{
+		public static int Debug(string tag, string msg)
+		{
+			System.Diagnostics.Debug.WriteLine(tag + ": " + msg);
+			return 0;
+		}
+	}
+}
+
+namespace Android.Views
+{
+	public class Window : Java.Lang.Object
+	{
+		public Android.Graphics.Color StatusBarColor { get; private set; }
+
+		public void SetStatusBarColor(Android.Graphics.Color color) => StatusBarColor = color;
+	}
+}

@@ -1,0 +1,36 @@
+// Stand-in for Mono.Android (not served here): the Java.IO types the app uses.
+namespace Java.IO
+{
+	public class File : Java.Lang.Object
+	{
+		public File(string path)
+		{
+			AbsolutePath = System.IO.Path.GetFullPath(path);
+		}
+
+		public string AbsolutePath { get; }
+
+		public string Path => AbsolutePath;
+
+		public bool Exists() => System.IO.Directory.Exists(AbsolutePath) || System.IO.File.Exists(AbsolutePath);
+
+		public bool Mkdirs() => System.IO.Directory.CreateDirectory(AbsolutePath).Exists;
+
+		public override string ToString() => AbsolutePath;
+	}
+
+	public class FileDescriptor : Java.Lang.Object
+	{
+		internal FileDescriptor(string path)
+		{
+			FilePath = path;
+		}
+
+		internal string FilePath { get; }
+	}
+
+	public class FileNotFoundException : Java.Lang.Exception
+	{
+		public FileNotFoundException(string message) : base(message) { }
+	}
+}

@@ -1,0 +1,9 @@
+// Stand-in for Xamarin.Forms.Platform.Android (not served here): Xamarin.Forms colours as Android colours.
+namespace Xamarin.Forms.Platform.Android
+{
+	public static class ColorExtensions
+	{
+		public static global::Android.Graphics.Color ToAndroid(this Color self) =>
+			new global::Android.Graphics.Color((byte)(byte.MaxValue * self.R), (byte)(byte.MaxValue * self.G), (byte)(byte.MaxValue * self.B), (byte)(byte.MaxValue * self.A));
+	}
+}
