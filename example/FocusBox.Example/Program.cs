@@ -170,7 +170,7 @@ namespace FocusBox.Example
             SearchBar search => search.Text,
             Switch toggle => toggle.IsToggled ? "[on]" : "[off]",
             Picker picker => "[" + picker.SelectedItem + "]",
-            Image image when image.GestureRecognizers.Count > 0 => "<" + (image.Source as FileImageSource)?.File + ">",
+            Image image => "<" + (image.Source as FileImageSource)?.File + ">",
             _ => null
         };
 

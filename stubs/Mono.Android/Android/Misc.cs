@@ -21,8 +21,6 @@ namespace Android.Media
 		{
 		}
 
-		public void PrepareAsync() => Prepared?.Invoke(this, EventArgs.Empty);
-
 		public void Start() => IsPlaying = true;
 	}
 
@@ -66,8 +64,6 @@ namespace Android.Net
 		}
 
 		public static Uri Parse(string uriString) => new Uri(uriString);
-
-		public string Scheme => value.IndexOf(':') is int i && i > 0 ? value.Substring(0, i) : null;
 
 		public override string ToString() => value;
 	}

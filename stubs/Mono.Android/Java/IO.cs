@@ -10,12 +10,6 @@ namespace Java.IO
 
 		public string AbsolutePath { get; }
 
-		public string Path => AbsolutePath;
-
-		public bool Exists() => System.IO.Directory.Exists(AbsolutePath) || System.IO.File.Exists(AbsolutePath);
-
-		public bool Mkdirs() => System.IO.Directory.CreateDirectory(AbsolutePath).Exists;
-
 		public override string ToString() => AbsolutePath;
 	}
 

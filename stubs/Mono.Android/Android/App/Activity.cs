@@ -14,8 +14,6 @@ namespace Android.App
 
 		public Android.Views.Window Window { get; } = new Android.Views.Window();
 
-		public bool IsFinishing => LifecycleState == State.Destroyed;
-
 		public void RunOnUiThread(Action action)
 		{
 			if (AndroidDevice.Looper.IsCurrentThread)

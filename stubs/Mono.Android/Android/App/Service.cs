@@ -21,13 +21,6 @@ namespace Android.App
 			ForegroundNotificationId = id;
 			AndroidDevice.Post(id, notification, true);
 		}
-
-		public void StopForeground(bool removeNotification)
-		{
-			if (removeNotification && ForegroundNotificationId != 0)
-				AndroidDevice.Cancel(ForegroundNotificationId, true);
-			ForegroundNotificationId = 0;
-		}
 	}
 
 	public enum StartCommandResult

@@ -26,8 +26,6 @@ namespace Android.OS
 
 		public ICollection<string> KeySet() => values.Keys;
 
-		public bool IsEmpty => values.Count == 0;
-
 		internal void Put(string key, object value) => values[key] = value;
 	}
 }

@@ -26,15 +26,6 @@ namespace Android.OS
 				lock (typeof(PowerManager))
 					HeldWakeLocks++;
 			}
-
-			public void Release()
-			{
-				if (!IsHeld)
-					return;
-				IsHeld = false;
-				lock (typeof(PowerManager))
-					HeldWakeLocks--;
-			}
 		}
 	}
 
