@@ -18,7 +18,7 @@ namespace FocusBox.Example
         static readonly string[] UrlSettings =
         {
             "BackendUrl", "BackendTestUrl", "DordaliaUrl", "StoreUrl", "ZbbServiceUrl", "GoogleAuthUrl", "GoogleTokenUrl",
-            "GoogleTasksApiUrl", "MicrosoftLoginUrl", "MicrosoftGraphUrl", "TodoistAuthUrl", "TodoistApiUrl"
+            "GoogleTasksApiUrl", "MicrosoftLoginUrl", "MicrosoftGraphUrl", "TodoistAuthUrl", "TodoistApiUrl", "AppleAuthUrl"
         };
 
         static TaskCompletionSource<bool> pendingAlert;

@@ -51,7 +51,7 @@ namespace FocusBox.Helpers
 
         protected override string CallbackUri => "com.quavanex.dordalia:/oauth2redirect";
 
-        protected override string AuthorizeUri => "https://auth-service.example/.auth/login/apple";
+        protected override string AuthorizeUri => Startup.ServiceProvider.GetService<Microsoft.Extensions.Configuration.IConfiguration>()["AppleAuthUrl"] + "/.auth/login/apple";
 
         protected override string AccessTokenUri => "https://appleid.apple.com/auth/token";
 
