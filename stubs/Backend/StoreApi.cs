@@ -14,12 +14,12 @@ namespace Backend
 
         public static void Map(WebApplication app, State state)
         {
+            app.MapGet("/api/store/dordaliaStoreVersion", () => MobileBackend.Json(new JsonObject { ["DordaliaStoreVersion"] = "1.0" }));
             var store = app.MapGroup("/api/store").AddEndpointFilter(async (context, next) =>
                 MobileBackend.WithUser(state, context.HttpContext, userId => null) ?? await next(context));
             store.MapGet("/purchaseList", () => MobileBackend.Json(new JsonArray()));
             store.MapGet("/restore", () => MobileBackend.Json(new JsonArray()));
             store.MapGet("/activePurchased", () => Results.NotFound());
-            store.MapGet("/dordaliaStoreVersion", () => MobileBackend.Json(new JsonObject { ["DordaliaStoreVersion"] = "1.0" }));
             store.MapGet("/azureToken", () => MobileBackend.Json(new JsonObject
             {
                 ["access_token"] = State.NewToken(),
