@@ -14,7 +14,12 @@ namespace FocusBox.Converters
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            switch ((TimerState)value)
+            return GetImageSource((TimerState)value);
+        }
+
+        public static string GetImageSource(TimerState timerState)
+        {
+            switch (timerState)
             {
                 case TimerState.Focused:
                     return ImageSourceName.FocusImageSource;

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using FocusBox.Controls.Tooltips;
+using FocusBox.Converters;
 using FocusBox.Data;
 using FocusBox.Resx;
 using Xamarin.Forms;
@@ -96,28 +97,13 @@ namespace FocusBox.ViewModel
         /// </summary>
         public void ConfigureExplainNextFlow(TimerState newState)
         {
-            Configure(AppResources.GotIt, TimerStateToIcon(newState), Colors.MainButtonColor, () => page.ShowNextExplanation());
+            Configure(AppResources.GotIt, TimerStateToContainerImageConverter.GetImageSource(newState), Colors.MainButtonColor, () => page.ShowNextExplanation());
         }
 
         public void Hide()
         {
             IsVisible = false;
             OnPropertyChanged(nameof(IsVisible));
-        }
-
-        private static string TimerStateToIcon(TimerState state)
-        {
-            switch (state)
-            {
-                case TimerState.Focused:
-                    return ImageSourceName.FocusImageSource;
-                case TimerState.Packing:
-                    return ImageSourceName.PackingImageSource;
-                case TimerState.Break:
-                    return ImageSourceName.BreakImageSource;
-                default:
-                    return ImageSourceName.IdleImageSource;
-            }
         }
 
         private void Configure(string text, string icon, Color color, Action action)

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using FocusBox.Converters;
 using FocusBox.Data;
 using FocusBox.ViewModel;
 using Xamarin.Forms;
@@ -43,6 +44,9 @@ namespace FocusBox.Controls.Timer
             await currentStateIcon.FadeTo(1, 150);
         }
 
+        private static ImageSource GetIcon(TimerState state) =>
+            state == TimerState.NotActive ? null : TimerStateToContainerImageConverter.GetImageSource(state);
+
         private void ShowState(TimerState state)
         {
             var model = timer ?? BindingContext as ITimerModel;
@@ -50,21 +54,5 @@ namespace FocusBox.Controls.Timer
             nextStateIcon.Source = model == null ? null : GetIcon(model.GetNextTimerStateForCarousel(state));
         }
 
-        private static ImageSource GetIcon(TimerState state)
-        {
-            switch (state)
-            {
-                case TimerState.Focused:
-                    return ImageSourceName.FocusImageSource;
-                case TimerState.Packing:
-                    return ImageSourceName.PackingImageSource;
-                case TimerState.Idle:
-                    return ImageSourceName.IdleImageSource;
-                case TimerState.Break:
-                    return ImageSourceName.BreakImageSource;
-                default:
-                    return null;
-            }
-        }
     }
 }
