@@ -23,11 +23,16 @@ namespace FocusBox.Example
 
         static TaskCompletionSource<bool> pendingAlert;
 
+        // The screen; what the app itself writes to the console goes to standard error, as to a device's log.
+        static TextWriter Screen;
+
         public static int Main(string[] args)
         {
             int dataArg = Array.IndexOf(args, "--data");
             string data = Path.GetFullPath(dataArg >= 0 && dataArg + 1 < args.Length ? args[dataArg + 1] : "focusbox-data");
             Directory.CreateDirectory(data);
+            Screen = Console.Out;
+            Console.SetOut(Console.Error);
 
             using var backend = Backend.Program.Start("http://127.0.0.1:0", Path.Combine(data, "backend"));
             foreach (string key in UrlSettings)
@@ -36,7 +41,7 @@ namespace FocusBox.Example
             DeviceHost.AlertHandler = (page, title, message, accept, cancel) =>
             {
                 pendingAlert = new TaskCompletionSource<bool>();
-                Console.WriteLine($"ALERT {title}: {message} [accept: {accept ?? "-"}] [cancel: {cancel ?? "-"}]");
+                Screen.WriteLine($"ALERT {title}: {message} [accept: {accept ?? "-"}] [cancel: {cancel ?? "-"}]");
                 return pendingAlert.Task;
             };
 
@@ -58,7 +63,7 @@ namespace FocusBox.Example
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("error: " + ex.Message);
+                    Screen.WriteLine("error: " + ex.Message);
                 }
             }
             AndroidDevice.Pause();
@@ -77,7 +82,7 @@ namespace FocusBox.Example
                 case "show":
                     break;
                 case "tap":
-                    Console.WriteLine(DeviceHost.Tap(Find(arg)) ? "tapped" : "nothing to tap there");
+                    Screen.WriteLine(DeviceHost.Tap(Find(arg)) ? "tapped" : "nothing to tap there");
                     break;
                 case "type":
                     DeviceHost.Run(() =>
@@ -107,13 +112,13 @@ namespace FocusBox.Example
                     });
                     break;
                 case "back":
-                    Console.WriteLine(DeviceHost.Back() ? "back" : "nothing to go back to");
+                    Screen.WriteLine(DeviceHost.Back() ? "back" : "nothing to go back to");
                     break;
                 case "accept":
                 case "cancel":
                     var alert = Interlocked.Exchange(ref pendingAlert, null);
                     if (alert == null)
-                        Console.WriteLine("no alert shown");
+                        Screen.WriteLine("no alert shown");
                     else
                         alert.TrySetResult(parts[0] == "accept");
                     break;
@@ -122,12 +127,12 @@ namespace FocusBox.Example
                     break;
                 case "notifications":
                     foreach (var n in AndroidDevice.Notifications)
-                        Console.WriteLine("notification " + n);
+                        Screen.WriteLine("notification " + n);
                     foreach (var a in AndroidDevice.Alarms)
-                        Console.WriteLine("alarm " + a);
+                        Screen.WriteLine("alarm " + a);
                     return true;
                 default:
-                    Console.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, quit");
+                    Screen.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, quit");
                     return true;
             }
             Settle(400);
@@ -179,7 +184,7 @@ namespace FocusBox.Example
             DeviceHost.Run(() =>
             {
                 var page = DeviceHost.CurrentPage;
-                Console.WriteLine($"=== {page?.GetType().Name} {page?.Title}");
+                Screen.WriteLine($"=== {page?.GetType().Name} {page?.Title}");
                 if (page == null)
                     return;
                 foreach (var (element, depth) in Visible(page, 0))
@@ -188,7 +193,7 @@ namespace FocusBox.Example
                     if (string.IsNullOrWhiteSpace(text) && !(element.StyleId != null && element is View v && v.GestureRecognizers.Count > 0))
                         continue;
                     string name = element.StyleId != null ? $"[{element.StyleId}] " : "";
-                    Console.WriteLine(new string(' ', Math.Min(depth, 12)) + name + text?.Replace('\n', ' '));
+                    Screen.WriteLine(new string(' ', Math.Min(depth, 12)) + name + text?.Replace('\n', ' '));
                 }
             });
         }
