@@ -83,7 +83,28 @@ namespace Xamarin.Forms
 				SetInheritedBindingContext(child, ctx);
 		}
 
-		internal virtual ResourceDictionary ResourcesOrNull => null;
+		ResourceDictionary _resources;
+
+		// The Resources of VisualElement and Application (other elements have none).
+		internal ResourceDictionary ResourcesOrNull => _resources;
+
+		internal ResourceDictionary GetResources()
+		{
+			if (_resources == null)
+				SetResources(new ResourceDictionary());
+			return _resources;
+		}
+
+		internal void SetResources(ResourceDictionary value)
+		{
+			if (_resources != null)
+				_resources.Owner = null;
+			_resources = value;
+			if (value != null)
+				value.Owner = this;
+			if (DynamicResourceUsers > 0 || ImplicitStylesInUse)
+				ResourcesChanged();
+		}
 
 		// Resource lookup up the Parent chain, then Application.Current.Resources.
 		internal bool TryFindResource(string key, out object value)
@@ -200,7 +221,6 @@ namespace Xamarin.Forms
 		public static readonly BindableProperty MinimumWidthRequestProperty = BindableProperty.Create("MinimumWidthRequest", typeof(double), typeof(VisualElement), -1d);
 		public static readonly BindableProperty MinimumHeightRequestProperty = BindableProperty.Create("MinimumHeightRequest", typeof(double), typeof(VisualElement), -1d);
 
-		ResourceDictionary _resources;
 		ObservableCollection<TriggerBase> _triggers;
 		INavigation _navigation;
 		Style _appliedStyle, _implicitStyle;
@@ -230,27 +250,7 @@ namespace Xamarin.Forms
 		public double Width => OwnWidth >= 0 ? OwnWidth : WidthRequest >= 0 ? WidthRequest : (Parent as VisualElement)?.Width ?? -1;
 		public double Height => OwnHeight >= 0 ? OwnHeight : HeightRequest >= 0 ? HeightRequest : (Parent as VisualElement)?.Height ?? -1;
 
-		public ResourceDictionary Resources
-		{
-			get
-			{
-				if (_resources == null)
-					Resources = new ResourceDictionary();
-				return _resources;
-			}
-			set
-			{
-				if (_resources != null)
-					_resources.Owner = null;
-				_resources = value;
-				if (value != null)
-					value.Owner = this;
-				if (DynamicResourceUsers > 0 || ImplicitStylesInUse)
-					ResourcesChanged();
-			}
-		}
-
-		internal override ResourceDictionary ResourcesOrNull => _resources;
+		public ResourceDictionary Resources { get => GetResources(); set => SetResources(value); }
 
 		public IList<TriggerBase> Triggers
 		{

@@ -227,7 +227,6 @@ namespace Xamarin.Forms
 	{
 		static Application s_current;
 		Page _mainPage;
-		ResourceDictionary _resources;
 		internal readonly List<Page> Modals = new List<Page>();
 
 		public Application()
@@ -267,27 +266,7 @@ namespace Xamarin.Forms
 			}
 		}
 
-		public ResourceDictionary Resources
-		{
-			get
-			{
-				if (_resources == null)
-					Resources = new ResourceDictionary();
-				return _resources;
-			}
-			set
-			{
-				if (_resources != null)
-					_resources.Owner = null;
-				_resources = value;
-				if (value != null)
-					value.Owner = this;
-				if (DynamicResourceUsers > 0 || ImplicitStylesInUse)
-					ResourcesChanged();
-			}
-		}
-
-		internal override ResourceDictionary ResourcesOrNull => _resources;
+		public ResourceDictionary Resources { get => GetResources(); set => SetResources(value); }
 
 		public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
 
