@@ -1,27 +1,37 @@
 // Stand-in for Mono.Android (not served here): Android.Media, Graphics, Net, Util and Views, only what the app calls.
-// The device has no speaker and no screen: MediaPlayer plays nothing, Window only remembers its status bar colour.
+// The device has no speaker and no screen: MediaPlayer hands the sounds it starts to the device, Window only remembers its
+// status bar colour.
 using System;
 
 namespace Android.Media
 {
 	public class MediaPlayer : Java.Lang.Object
 	{
+		string dataSource;
+
 		public event EventHandler Prepared;
 
 		public bool IsPlaying { get; private set; }
 
-		public void Reset() => IsPlaying = false;
-
-		public void SetDataSource(Java.IO.FileDescriptor fd, long offset, long length)
+		public void Reset()
 		{
+			IsPlaying = false;
+			dataSource = null;
 		}
 
-		// Synchronous prepare: Android raises Prepared only for PrepareAsync.
-		public void Prepare()
-		{
-		}
+		public void SetDataSource(Java.IO.FileDescriptor fd, long offset, long length) => dataSource = fd.FilePath;
 
-		public void Start() => IsPlaying = true;
+		// Android's player posts Prepared to the main looper after a synchronous prepare too.
+		public void Prepare() => Android.App.AndroidDevice.Looper.Post(_ => Prepared?.Invoke(this, EventArgs.Empty), null);
+
+		// The device keeps the sound started (it has no speaker).
+		public void Start()
+		{
+			if (IsPlaying || dataSource == null)
+				return;
+			IsPlaying = true;
+			Android.App.AndroidDevice.Play(System.IO.Path.GetFileName(dataSource));
+		}
 	}
 
 	public class AudioAttributes : Java.Lang.Object

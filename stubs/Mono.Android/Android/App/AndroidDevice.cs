@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Android.Content;
 using Android.OS;
@@ -22,6 +23,8 @@ namespace Android.App
 		static readonly Dictionary<Type, ServiceRecord> services = new Dictionary<Type, ServiceRecord>();
 		static readonly List<(Intent intent, IServiceConnection connection)> waitingBindings = new List<(Intent, IServiceConnection)>();
 		static readonly Timer alarmTimer = new Timer(_ => FireDueAlarms());
+		static readonly List<string> sounds = new List<string>();
+		static Type[] manifest;
 
 		internal static readonly MainLooper Looper = new MainLooper(ex =>
 		{
@@ -54,13 +57,31 @@ namespace Android.App
 				services.Clear();
 				waitingBindings.Clear();
 				crashes.Clear();
+				sounds.Clear();
 			}
+			manifest = null;
 			App = new Application();
 		}
 
 		// Starts the activity as the launcher does: OnCreate(null), OnStart, OnResume on the main thread.
 		public static TActivity Launch<TActivity>() where TActivity : Activity, new() =>
-			(TActivity)RunOnMainThread(() => BringToFront(typeof(TActivity)));
+			(TActivity)RunOnMainThread(() =>
+			{
+				StartProcess(typeof(TActivity).Assembly);
+				return BringToFront(typeof(TActivity));
+			});
+
+		// The process's first launch reads the manifests of the app and its libraries (the classes with [IntentFilter] or
+		// [ContentProvider]) and creates their content providers before the activity, as Android does.
+		static void StartProcess(Assembly app)
+		{
+			if (manifest != null)
+				return;
+			manifest = app.GetReferencedAssemblies().Select(Assembly.Load).Append(app).SelectMany(a => a.GetTypes())
+				.Where(t => t.IsDefined(typeof(IntentFilterAttribute), false) || t.IsDefined(typeof(ContentProviderAttribute), false)).ToArray();
+			foreach (Type type in manifest.Where(typeof(ContentProvider).IsAssignableFrom))
+				((ContentProvider)Activator.CreateInstance(type)).OnCreate();
+		}
 
 		public static Activity CurrentActivity
 		{
@@ -151,7 +172,7 @@ namespace Android.App
 
 		internal static void StartActivity(Intent intent)
 		{
-			Type type = intent.Component?.Type ?? ResolveActivity(intent);
+			Type type = intent.Component?.Type ?? Resolve(intent, typeof(Activity));
 			if (type != null && typeof(Activity).IsAssignableFrom(type))
 			{
 				Looper.Post(_ => BringToFront(type), null);
@@ -163,9 +184,9 @@ namespace Android.App
 				Looper.Post(_ => StopTop(), null);
 		}
 
-		// An implicit intent goes to the app's activity whose [IntentFilter] names its action (as the manifest declares).
-		static Type ResolveActivity(Intent intent) =>
-			intent.Action == null ? null : CurrentActivity?.GetType().Assembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t)
+		// An implicit intent goes to the app's activity or service whose [IntentFilter] names its action (as the manifest declares).
+		static Type Resolve(Intent intent, Type kind) =>
+			intent?.Action == null ? null : manifest?.FirstOrDefault(t => kind.IsAssignableFrom(t)
 				&& t.GetCustomAttributes(typeof(IntentFilterAttribute), false).Cast<IntentFilterAttribute>().Any(f => Array.IndexOf(f.Actions, intent.Action) >= 0));
 
 		internal static void SendBroadcast(Intent intent)
@@ -265,6 +286,20 @@ namespace Android.App
 				notifications.RemoveAll(p => !p.IsForegroundService);
 		}
 
+		// Sounds
+
+		internal static void Play(string file)
+		{
+			lock (gate)
+				sounds.Add(file);
+		}
+
+		// The sounds the app started (asset file names), oldest first.
+		public static IReadOnlyList<string> Sounds
+		{
+			get { lock (gate) return sounds.ToList(); }
+		}
+
 		// Services (callbacks run on the main thread, after the call returns, as on Android)
 
 		sealed class ServiceRecord
@@ -278,7 +313,7 @@ namespace Android.App
 
 		static Type ServiceType(Intent intent)
 		{
-			Type type = intent?.Component?.Type;
+			Type type = intent?.Component?.Type ?? Resolve(intent, typeof(Service));
 			return type != null && typeof(Service).IsAssignableFrom(type) ? type : null;
 		}
 
