@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
+using Firebase.Messaging;
 using Plugin.Segmented.Control;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -22,6 +23,9 @@ namespace FocusBox.Example
         };
 
         static TaskCompletionSource<bool> pendingAlert;
+
+        // How many of the device's started sounds `notifications` has listed.
+        static int soundsListed;
 
         // The screen; what the app itself writes to the console goes to standard error, as to a device's log.
         static TextWriter Screen;
@@ -130,9 +134,20 @@ namespace FocusBox.Example
                         Screen.WriteLine("notification " + n);
                     foreach (var a in AndroidDevice.Alarms)
                         Screen.WriteLine("alarm " + a);
+                    var sounds = AndroidDevice.Sounds;
+                    foreach (var sound in sounds.Skip(soundsListed))
+                        Screen.WriteLine("sound " + sound);
+                    soundsListed = sounds.Count;
                     return true;
+                case "push":
+                    FirebaseMessagingDevice.Deliver(new RemoteMessage("focusbox", null, parts[1], parts.Length > 2 ? parts[2] : ""));
+                    break;
+                case "push-data":
+                    FirebaseMessagingDevice.Deliver(new RemoteMessage("focusbox", arg.Split(' ').Select(p => p.Split('=', 2))
+                        .ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "")));
+                    break;
                 default:
-                    Screen.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, quit");
+                    Screen.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, push <title> <body>, push-data <key>=<value>..., quit");
                     return true;
             }
             Settle(400);
