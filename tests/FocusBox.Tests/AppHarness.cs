@@ -41,6 +41,9 @@ namespace FocusBox.Tests
 
         public static string BackendUrl => backend.Url;
 
+        /// <summary>Where the backend stand-in keeps what it received (backend.json).</summary>
+        public static string BackendFolder { get; private set; }
+
         /// <summary>Stops a running app, boots the device on <paramref name="dataFolder"/> (if null: a new temp folder and,
         /// unless <paramref name="sameBackend"/>, a new backend), launches MainActivity and waits for the dashboard.</summary>
         public static App Start(string dataFolder = null, bool sameBackend = false)
@@ -50,7 +53,7 @@ namespace FocusBox.Tests
             {
                 // a new device gets its own servers, so no test sees another's synced data
                 backend?.Dispose();
-                backend = Backend.Program.Start("http://127.0.0.1:0", NewFolder());
+                backend = Backend.Program.Start("http://127.0.0.1:0", BackendFolder = NewFolder());
                 foreach (string key in UrlSettings)
                     Environment.SetEnvironmentVariable("FOCUSBOX_" + key, backend.Url);
             }

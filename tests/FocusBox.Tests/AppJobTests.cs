@@ -25,7 +25,7 @@ namespace FocusBox.Tests
         }
 
         // Plays a context and goes through the timer's explanation as a first-time user does.
-        static void StartFocus(string play = "play.png")
+        internal static void StartFocus(string play = "play.png")
         {
             Tap(play);
             WaitFor(() => CurrentPage is TimerPage, "the timer page");
