@@ -44,6 +44,7 @@ namespace FocusBox.Example
                 Screen.WriteLine($"ALERT {title}: {message} [accept: {accept ?? "-"}] [cancel: {cancel ?? "-"}]");
                 return pendingAlert.Task;
             };
+            Xamarin.Essentials.Internals.EssentialsHost.OpenUri = uri => Browser.Open(uri, Screen);
 
             AndroidDevice.Boot(Path.Combine(data, "app"));
             AndroidDevice.Launch<FocusBox.Droid.MainActivity>();
@@ -111,8 +112,15 @@ namespace FocusBox.Example
                             ((Picker)element).SelectedIndex = index;
                     });
                     break;
+                case "back" when Browser.Page != null:
+                    Browser.Close();
+                    Screen.WriteLine("browser closed");
+                    break;
                 case "back":
                     Screen.WriteLine(DeviceHost.Back() ? "back" : "nothing to go back to");
+                    break;
+                case "accept" when pendingAlert == null && Browser.Page != null:
+                    Screen.WriteLine(Browser.SignIn());
                     break;
                 case "accept":
                 case "cancel":
@@ -125,6 +133,9 @@ namespace FocusBox.Example
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg ?? "1")));
                     break;
+                case "task":
+                    Screen.WriteLine(Browser.PutTask(parts.Length > 1 ? parts[1] : null, parts.Length > 2 ? parts[2] : null));
+                    return true;
                 case "notifications":
                     foreach (var n in AndroidDevice.Notifications)
                         Screen.WriteLine("notification " + n);
@@ -132,7 +143,7 @@ namespace FocusBox.Example
                         Screen.WriteLine("alarm " + a);
                     return true;
                 default:
-                    Screen.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, quit");
+                    Screen.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, task <google|microsoft|todoist> <list> <title> [due yyyy-mm-dd], quit");
                     return true;
             }
             Settle(400);
@@ -161,7 +172,9 @@ namespace FocusBox.Example
         {
             var page = DeviceHost.Run(() => DeviceHost.CurrentPage);
             var all = DeviceHost.Run(() => Visible(page, 0).Select(x => x.element).ToList());
-            return all.FirstOrDefault(e => e.StyleId == nameOrText)
+            return all.FirstOrDefault(e => e.StyleId == nameOrText || e.AutomationId == nameOrText)
+                // a hidden element named by its AutomationId (an open todo item's check mark) is tapped at its place
+                ?? DeviceHost.Run(() => all.SelectMany(DeviceHost.ChildrenOf).FirstOrDefault(e => e.AutomationId == nameOrText)?.Parent)
                 ?? all.FirstOrDefault(e => string.Equals(Text(e), nameOrText, StringComparison.OrdinalIgnoreCase))
                 ?? all.FirstOrDefault(e => Text(e)?.Contains(nameOrText, StringComparison.OrdinalIgnoreCase) == true)
                 ?? throw new InvalidOperationException($"nothing named or showing \"{nameOrText}\"");

@@ -1,8 +1,10 @@
 // Stand-in for the servers FocusBox calls: the todo providers (Google Tasks, Microsoft To Do through Microsoft Graph,
 // Todoist) with their OAuth endpoints. Sign-in is plain: the authorize page redirects at once to redirect_uri with a
-// code for the user named by login_hint (default "user"). Each user starts with a few tasks in two lists.
+// code for the user named by login_hint (default "user"). A user's lists and tasks are the ones put there on the
+// provider's own site: POST /site/<google|microsoft|todoist>/tasks (form: list, title, due yyyy-mm-dd, login_hint).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -17,6 +19,37 @@ namespace Backend
             MapOAuth(app, state, "google", "/o/oauth2/v2/auth", "/token");
             MapOAuth(app, state, "microsoft", "/common/oauth2/v2.0/authorize", "/common/oauth2/v2.0/token");
             MapOAuth(app, state, "todoist", "/oauth/authorize", "/oauth/access_token");
+
+            app.MapPost("/site/{provider}/tasks", async (HttpContext http, string provider) =>
+            {
+                var form = await http.Request.ReadFormAsync();
+                var due = (string)form["due"];
+                var dueDate = DateTime.MinValue;
+                if (!new[] { "google", "microsoft", "todoist" }.Contains(provider) || string.IsNullOrEmpty(form["list"]) || string.IsNullOrEmpty(form["title"])
+                    || !string.IsNullOrEmpty(due) && !DateTime.TryParseExact(due, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out dueDate))
+                {
+                    return Results.BadRequest();
+                }
+                lock (state)
+                {
+                    var user = provider + "|" + (string.IsNullOrEmpty(form["login_hint"]) ? "user" : (string)form["login_hint"]);
+                    if (!state.TodoTasks.TryGetValue(user, out var tasks))
+                    {
+                        state.TodoTasks[user] = tasks = new List<TodoTask>();
+                    }
+                    var task = new TodoTask
+                    {
+                        Id = State.NewToken(),
+                        ListId = tasks.FirstOrDefault(t => t.ListName == form["list"])?.ListId ?? State.NewToken(),
+                        ListName = form["list"],
+                        Title = form["title"],
+                        Due = string.IsNullOrEmpty(due) ? null : dueDate,
+                    };
+                    tasks.Add(task);
+                    state.Save();
+                    return MobileBackend.Json(new JsonObject { ["id"] = task.Id, ["list_id"] = task.ListId }, StatusCodes.Status201Created);
+                }
+            });
 
             app.MapGet("/tasks/v1/users/@me/lists", (HttpContext http) => WithTasks(state, http, "google", tasks =>
                 MobileBackend.Json(new JsonObject { ["items"] = Lists(tasks, (id, name) => new JsonObject { ["id"] = id, ["title"] = name }) })));
@@ -108,20 +141,7 @@ namespace Backend
                 {
                     return Results.Unauthorized();
                 }
-                if (!state.TodoTasks.TryGetValue(grant, out var tasks))
-                {
-                    var today = DateTime.UtcNow.Date;
-                    state.TodoTasks[grant] = tasks = new List<TodoTask>
-                    {
-                        new TodoTask { Id = "t1", ListId = "l1", ListName = "My Tasks", Title = "Write the weekly report", Due = today },
-                        new TodoTask { Id = "t2", ListId = "l1", ListName = "My Tasks", Title = "Plan tomorrow", Due = today.AddDays(1) },
-                        new TodoTask { Id = "t3", ListId = "l1", ListName = "My Tasks", Title = "Read a chapter" },
-                        new TodoTask { Id = "t4", ListId = "l2", ListName = "Work", Title = "Answer the mail", Due = today, Recurring = true },
-                        new TodoTask { Id = "t5", ListId = "l2", ListName = "Work", Title = "Review the pull request" },
-                    };
-                    state.Save();
-                }
-                return action(tasks);
+                return action(state.TodoTasks.TryGetValue(grant, out var tasks) ? tasks : new List<TodoTask>());
             }
         }
 

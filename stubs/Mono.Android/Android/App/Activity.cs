@@ -14,6 +14,11 @@ namespace Android.App
 
 		public Android.Views.Window Window { get; } = new Android.Views.Window();
 
+		// The intent that started the activity.
+		public Android.Content.Intent Intent { get; internal set; }
+
+		public void Finish() => AndroidDevice.Finish(this);
+
 		public void RunOnUiThread(Action action)
 		{
 			if (AndroidDevice.Looper.IsCurrentThread)

@@ -126,7 +126,7 @@ namespace Android.App
 				top.Drive(Activity.State.Stopped);
 		}
 
-		static Activity BringToFront(Type type)
+		static Activity BringToFront(Type type, Intent intent = null)
 		{
 			Activity top = CurrentActivity;
 			Activity target;
@@ -137,6 +137,7 @@ namespace Android.App
 				if (top?.LifecycleState == Activity.State.Resumed)
 					top.Drive(Activity.State.Paused);
 				target ??= (Activity)Activator.CreateInstance(type);
+				target.Intent ??= intent;
 				lock (gate)
 				{
 					activities.Remove(target);
@@ -149,12 +150,13 @@ namespace Android.App
 			return target;
 		}
 
-		internal static void StartActivity(Intent intent)
+		// Starts the activity the intent names or resolves to (the device's browser hands the app its links this way).
+		public static void StartActivity(Intent intent)
 		{
 			Type type = intent.Component?.Type ?? ResolveActivity(intent);
 			if (type != null && typeof(Activity).IsAssignableFrom(type))
 			{
-				Looper.Post(_ => BringToFront(type), null);
+				Looper.Post(_ => BringToFront(type, intent), null);
 				return;
 			}
 			lock (gate)
@@ -163,10 +165,24 @@ namespace Android.App
 				Looper.Post(_ => StopTop(), null);
 		}
 
-		// An implicit intent goes to the app's activity whose [IntentFilter] names its action (as the manifest declares).
-		static Type ResolveActivity(Intent intent) =>
-			intent.Action == null ? null : CurrentActivity?.GetType().Assembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t)
-				&& t.GetCustomAttributes(typeof(IntentFilterAttribute), false).Cast<IntentFilterAttribute>().Any(f => Array.IndexOf(f.Actions, intent.Action) >= 0));
+		// An implicit intent goes to the app's activity whose [IntentFilter] names its action and, if it has data, its
+		// scheme and path (as the manifest declares).
+		static Type ResolveActivity(Intent intent)
+		{
+			var data = intent.Data == null ? null : new System.Uri(intent.Data.ToString());
+			return intent.Action == null ? null : CurrentActivity?.GetType().Assembly.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t)
+				&& t.GetCustomAttributes(typeof(IntentFilterAttribute), false).Cast<IntentFilterAttribute>().Any(f => Array.IndexOf(f.Actions, intent.Action) >= 0
+					&& f.DataScheme == data?.Scheme && (f.DataPath == null || f.DataPath == data.AbsolutePath)));
+		}
+
+		// The activity is done: it is destroyed and the one below it comes back.
+		internal static void Finish(Activity activity) => Looper.Post(_ =>
+		{
+			activity.Drive(Activity.State.Destroyed);
+			lock (gate)
+				activities.Remove(activity);
+			CurrentActivity?.Drive(Activity.State.Resumed);
+		}, null);
 
 		internal static void SendBroadcast(Intent intent)
 		{

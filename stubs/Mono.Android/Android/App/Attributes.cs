@@ -41,5 +41,6 @@ namespace Android.App
 		public string[] Actions { get; }
 		public string[] Categories { get; set; }
 		public string DataScheme { get; set; }
+		public string DataPath { get; set; }
 	}
 }

@@ -14,6 +14,7 @@ namespace Android.Content
 		public const string CategoryLauncher = "android.intent.category.LAUNCHER";
 		public const string CategoryHome = "android.intent.category.HOME";
 		public const string CategoryDefault = "android.intent.category.DEFAULT";
+		public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
 
 		readonly List<string> categories = new List<string>();
 

@@ -20,7 +20,14 @@ namespace FocusBox.Data
             IDictionary<string, string> parameters)
         {
             var appleAuth = new AppleAuth();
-            return await appleAuth.TryAuthorizeApplication<AzureMobileServiceAuthResult>(() => null);
+            return await appleAuth.TryAuthorizeApplication(() =>
+            {
+                var account = Startup.ServiceProvider.GetService<IStorage>().RetrieveOAuth2Account(AppleAuth.KeyName);
+                return Task.FromResult(new AzureMobileServiceAuthResult(new Microsoft.WindowsAzure.MobileServices.MobileServiceUser(account.Username)
+                {
+                    MobileServiceAuthenticationToken = account.Properties["token"]
+                }));
+            });
         }
 
         public override async Task<AuthorizationResult> Authenticate()
