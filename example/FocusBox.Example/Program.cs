@@ -93,6 +93,8 @@ namespace FocusBox.Example
                             entry.Text = parts.Length > 2 ? parts[2] : "";
                             entry.SendCompleted();
                         }
+                        else if (element is TimePicker timePicker)
+                            timePicker.Time = TimeSpan.Parse(parts[2]);
                         else
                             ((SearchBar)element).Text = parts.Length > 2 ? parts[2] : "";
                     });
@@ -175,6 +177,7 @@ namespace FocusBox.Example
             SearchBar search => search.Text,
             Switch toggle => toggle.IsToggled ? "[on]" : "[off]",
             Picker picker => "[" + picker.SelectedItem + "]",
+            TimePicker timePicker => "[" + timePicker.Time.ToString(@"hh\:mm") + "]",
             Image image => "<" + (image.Source as FileImageSource)?.File + ">",
             _ => null
         };

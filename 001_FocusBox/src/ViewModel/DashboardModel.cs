@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using FocusBox.Data;
 using FocusBox.Logic;
 using Newtonsoft.Json;
@@ -82,6 +83,22 @@ namespace FocusBox.ViewModel
             {
                 RaiseLevelIfReached();
             }
+        }
+
+        /// <summary>
+        /// Moves the day period to the app's current day when its clock has left the shown day, reloads that day's boxes and redraws the dashboard
+        /// </summary>
+        public async Task StartNewDayIfPassed()
+        {
+            var appData = (Application.Current as App)?.AppData;
+            if (appData == null || Current.DateFrom == AppData.Now.Date)
+            {
+                return;
+            }
+
+            Current.SetDates(AppData.Now.Date, AppData.Now.Date.AddDays(1));
+            await appData.LoadCurrentProgressModels();
+            Page?.InitDashboardControls();
         }
 
         public void EasterEggActivateDebugMode()

@@ -36,6 +36,7 @@ namespace FocusBox.ViewModel
             try
             {
                 await AppData.DeleteDordaliaItemLocal(item);
+                AppData.Dashboard.Page?.InitLevelDependentControls();
                 await AppData.PushRemoteMetaData();
             }
             catch (Exception ex)

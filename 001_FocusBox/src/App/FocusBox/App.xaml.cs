@@ -92,17 +92,19 @@ namespace FocusBox
                 AppData.Timer.Page?.ExitCollapsedViewAfterSuspension();
                 return;
             }
+            await AppData.Dashboard.StartNewDayIfPassed();
             await LoadInterruptedContext();
         }
 
         /// <summary>
-        /// Sets Dashboard.NotCompletedContext: the scheduled context when it can start, else the context last active on any device
+        /// Sets Dashboard.NotCompletedContext: the scheduled context when it can start (offered once: its schedule is used up), else the context last active on any device
         /// </summary>
         private async Task LoadInterruptedContext()
         {
             if (await AppData.IsScheduledContextCanStart())
             {
                 AppData.DeviceState.SetLastStateFromScheduledContext();
+                DeviceParameters.ResetScheduledContext();
             }
             await AppData.LoadLastActiveDeviceData();
         }

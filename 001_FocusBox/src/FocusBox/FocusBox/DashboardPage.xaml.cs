@@ -31,10 +31,11 @@ namespace FocusBox
             DependencyService.Get<IFirebase>()?.SetScreenView(GetType().Name);
         }
 
-        protected override void OnAppearing()
+        protected override async void OnAppearing()
         {
             base.OnAppearing();
             InitLevelDependentControls();
+            await Dashboard.StartNewDayIfPassed();
         }
 
         public override void BlockUI(BlockType blockType)
