@@ -25,13 +25,34 @@ namespace FocusBox.Tests
         }
 
         // Plays a context and goes through the timer's explanation as a first-time user does.
-        static void StartFocus(string play = "play.png")
+        internal static void StartFocus(string play = "play.png")
         {
             Tap(play);
             WaitFor(() => CurrentPage is TimerPage, "the timer page");
             for (int i = 0; i < 10 && DeviceHost.Run(() => AppData.Timer.ShouldExplainFlow); i++)
                 Tap("Got it");
             Assert.False(DeviceHost.Run(() => AppData.Timer.ShouldExplainFlow));
+        }
+
+        // Lets the focus run out, packs the box and goes back to the dashboard.
+        internal static void PackFocusedBox()
+        {
+            DeviceHost.Run(() => { TestsHelpers.AppDataUITestsExtensions.SetCurrentChunkPreTimeout(AppData, 1); return 0; });
+            WaitFor(() => AppData.Timer.TimerState == TimerState.Packing, "packing");
+            Tap("+100");
+            WaitFor(() => AppData.Timer.TimerState == TimerState.Idle, "the idle state after packing");
+            Assert.True(DeviceHost.Back());
+            WaitFor(() => CurrentPage is DashboardPage, "the dashboard");
+        }
+
+        // Fills in a new context on EditContextPage that starts automatically at the given time of day (not saved yet).
+        internal static void CreateScheduledContext(string name, TimeSpan timeOfDay)
+        {
+            Tap("CREATE NEW CONTEXT");
+            WaitFor(() => CurrentPage is EditContextPage, "the context editor");
+            Type("ContextName", name);
+            DeviceHost.Run(() => ((Switch)Find("ReminderSwitch")).IsToggled = true);
+            DeviceHost.Run(() => ((TimePicker)Find("ScheduledContextTimeOfDayTimePicker")).Time = timeOfDay);
         }
 
         // The stand-in keeps the lifecycle state internal, as Android does; the device's view of it.
@@ -73,12 +94,7 @@ namespace FocusBox.Tests
 
             StartFocus("StartContext_Reading");
             Assert.Equal("Reading", DeviceHost.Run(() => AppData.Timer.CurrentContext.Name));
-            DeviceHost.Run(() => { TestsHelpers.AppDataUITestsExtensions.SetCurrentChunkPreTimeout(AppData, 1); return 0; });
-            WaitFor(() => AppData.Timer.TimerState == TimerState.Packing, "packing");
-            Tap("+100");
-            WaitFor(() => AppData.Timer.TimerState == TimerState.Idle, "the idle state after packing");
-            Assert.True(DeviceHost.Back());
-            WaitFor(() => CurrentPage is DashboardPage, "the dashboard");
+            PackFocusedBox();
             Assert.Contains("100", Texts(Find("ContextListContainer")));
             Tap("HistoryButton");
             WaitFor(() => Texts(Find("HistoryContainer")).Contains("+100"), "the packed box in the history");
@@ -93,11 +109,7 @@ namespace FocusBox.Tests
         public void ScheduledContextSetsAlarmsAndItsReminderIsPosted()
         {
             Start();
-            Tap("CREATE NEW CONTEXT");
-            WaitFor(() => CurrentPage is EditContextPage, "the context editor");
-            Type("ContextName", "Morning");
-            DeviceHost.Run(() => ((Switch)Find("ReminderSwitch")).IsToggled = true);
-            DeviceHost.Run(() => ((TimePicker)Find("ScheduledContextTimeOfDayTimePicker")).Time = (FocusBox.ViewModel.AppData.Now + TimeSpan.FromHours(3)).TimeOfDay);
+            CreateScheduledContext("Morning", (FocusBox.ViewModel.AppData.Now + TimeSpan.FromHours(3)).TimeOfDay);
             DeviceHost.Run(() => ((Picker)Find("ReminderTimeSpansPicker")).SelectedIndex = 2);
             Tap("SaveButton");
             WaitFor(() => CurrentPage is DashboardPage, "the dashboard");

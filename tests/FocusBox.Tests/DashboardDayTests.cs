@@ -1,0 +1,87 @@
+using System;
+using System.Linq;
+using Android.App;
+using FocusBox.Controls;
+using FocusBox.Data;
+using Xamarin.Forms.Internals;
+using Xunit;
+using static FocusBox.Tests.AppHarness;
+
+namespace FocusBox.Tests
+{
+    public class DashboardDayTests
+    {
+        static void PackBox()
+        {
+            AppJobTests.StartFocus();
+            AppJobTests.PackFocusedBox();
+        }
+
+        [Fact]
+        public void AfterMidnightTheDashboardShowsOnlyTheNewDaysBox()
+        {
+            Start();
+            PackBox();
+            // the app's clock passes midnight while the dashboard is shown
+            ViewModel.AppData.CurrentTimeOffset = ViewModel.AppData.Now.Date.AddDays(1).AddHours(1) - DateTime.Now;
+            PackBox();
+
+            WaitFor(() => AppData.Dashboard.Current.DateFrom == ViewModel.AppData.Now.Date, "the new day period");
+            Tap("HistoryButton");
+            Assert.Single(Texts(Find("HistoryContainer")), t => t == "+100");
+            var card = DeviceHost.Run(() => AppData.Dashboard.FocusContexts.Single().Current);
+            Assert.Equal((1, 100), (card.FocusCount, card.Dordalia));
+            Assert.Equal(200, DeviceHost.Run(() => AppData.Dashboard.Total.Dordalia));
+        }
+
+        [Fact]
+        public void AppResumedAfterMidnightStartsTheNewDay()
+        {
+            Start();
+            AndroidDevice.Pause();
+            AndroidDevice.Stop();
+            ViewModel.AppData.CurrentTimeOffset = ViewModel.AppData.Now.Date.AddDays(1).AddHours(1) - DateTime.Now;
+            AndroidDevice.Resume();
+            WaitFor(() => AppData.Dashboard.Current.DateFrom == ViewModel.AppData.Now.Date, "the new day period");
+        }
+
+        [Fact]
+        public void BoxDeletedFromTheHistoryListLeavesTheChartSummingToTheCards()
+        {
+            Start();
+            Tap("HistoryButton");
+            for (int i = 0; i < 5; i++)
+            {
+                Tap("AddBoxesTitle");
+                Tap("AddBoxesSave");
+            }
+            int chartSum() => Visible(Find("ChartContainer")).OfType<SimpleCol>().Sum(c => c.Progress.Dordalia);
+            WaitFor(() => chartSum() == 500, "the chart of five boxes");
+
+            Tap("baseline_delete_forever_black_24.png", Find("HistoryContainer"));
+            WaitFor(() => chartSum() == 400, "the chart without the deleted box", 5);
+            Assert.Equal(400, DeviceHost.Run(() => AppData.Dashboard.Current.Dordalia));
+        }
+
+        [Fact]
+        public void ScheduledContextWhoseTimeHasPassedIsOfferedOnceAndNotAfterDiscard()
+        {
+            Start();
+            string folder = DataFolder;
+            // scheduled a minute ahead of an app clock two minutes behind: its time has passed at the next start
+            ViewModel.AppData.CurrentTimeOffset = TimeSpan.FromMinutes(-2);
+            AppJobTests.CreateScheduledContext("Morning", (ViewModel.AppData.Now + TimeSpan.FromMinutes(1)).TimeOfDay);
+            Tap("SaveButton");
+            WaitFor(() => CurrentPage is DashboardPage, "the dashboard");
+
+            Start(folder);
+            Assert.Equal("Morning", DeviceHost.Run(() => AppData.Dashboard.NotCompletedContext?.Name));
+            Tap("DISCARD");
+            WaitFor(() => !AppData.Dashboard.HasNotCompletedContext, "the discarded session");
+
+            Start(folder);
+            Assert.False(DeviceHost.Run(() => AppData.Dashboard.HasNotCompletedContext));
+            Assert.DoesNotContain("Recent session", Texts());
+        }
+    }
+}
