@@ -34,9 +34,11 @@ namespace FocusBox.Example
             Screen = Console.Out;
             Console.SetOut(Console.Error);
 
-            using var backend = Backend.Program.Start("http://127.0.0.1:0", Path.Combine(data, "backend"));
+            // --backend <url>: a backend that is already running (e.g. shared by two devices); else one of its own
+            int backendArg = Array.IndexOf(args, "--backend");
+            using var backend = backendArg >= 0 ? null : Backend.Program.Start("http://127.0.0.1:0", Path.Combine(data, "backend"));
             foreach (string key in UrlSettings)
-                Environment.SetEnvironmentVariable("FOCUSBOX_" + key, backend.Url);
+                Environment.SetEnvironmentVariable("FOCUSBOX_" + key, backend?.Url ?? args[backendArg + 1].TrimEnd('/'));
 
             DeviceHost.AlertHandler = (page, title, message, accept, cancel) =>
             {

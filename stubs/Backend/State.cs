@@ -28,6 +28,9 @@ namespace Backend
 
         public Dictionary<string, string> StoreTokens { get; set; } = new Dictionary<string, string>();
 
+        /// <summary>userId -> the store purchases verified for the user.</summary>
+        public Dictionary<string, List<JsonObject>> Purchases { get; set; } = new Dictionary<string, List<JsonObject>>();
+
         public Dictionary<string, JsonObject> DeviceActivities { get; set; } = new Dictionary<string, JsonObject>();
 
         /// <summary>Todo provider codes and tokens -> "provider|user".</summary>

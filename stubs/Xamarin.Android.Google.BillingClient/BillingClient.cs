@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Android.Google.BillingClient (Google Play Billing v4 binding, not served here). The store
-// answers unpaid: it connects, lists the subscription SKUs it is asked about, ends every purchase flow with
-// UserCancelled and knows only the purchases a test recorded itself (TestPurchases).
+// answers unpaid: it connects, lists the subscription SKUs it is asked about with the price from its own price list,
+// ends every purchase flow with UserCancelled and knows only the purchases a test recorded itself (TestPurchases).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,6 +12,15 @@ namespace Android.BillingClient.Api
 {
 	public class BillingClient : Java.Lang.Object
 	{
+		// The subscriptions this store sells and their prices.
+		static readonly Dictionary<string, string> Prices = new Dictionary<string, string>
+		{
+			{ "dordalia.focus.monthly", "$2.99" },
+			{ "quavovik.focus.yearly", "$24.99" },
+			{ "dordalia.pro.monthly", "$4.99" },
+			{ "dordalia.pro.yearly", "$39.99" },
+		};
+
 		readonly Action<BillingResult, IList<Purchase>> purchasesUpdated;
 
 		BillingClient(Action<BillingResult, IList<Purchase>> purchasesUpdated)
@@ -44,7 +53,7 @@ namespace Android.BillingClient.Api
 			if (!IsReady)
 				return Task.FromResult(new QuerySkuDetailsResult(new BillingResult(BillingResponseCode.ServiceDisconnected), null));
 			IList<SkuDetails> details = skuDetailsParams.SkuType == SkuType.Subs
-				? skuDetailsParams.Skus.Select(sku => new SkuDetails(sku, SkuType.Subs)).ToList()
+				? skuDetailsParams.Skus.Where(Prices.ContainsKey).Select(sku => new SkuDetails(sku, SkuType.Subs, Prices[sku])).ToList()
 				: new List<SkuDetails>();
 			return Task.FromResult(new QuerySkuDetailsResult(new BillingResult(BillingResponseCode.Ok), details));
 		}

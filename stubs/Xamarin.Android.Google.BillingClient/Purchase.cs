@@ -52,10 +52,11 @@ namespace Android.BillingClient.Api
 
 	public class SkuDetails : Java.Lang.Object
 	{
-		internal SkuDetails(string sku, string type)
+		internal SkuDetails(string sku, string type, string price)
 		{
 			Sku = sku;
 			Type = type;
+			Price = price;
 		}
 
 		public string Sku { get; }
@@ -66,6 +67,6 @@ namespace Android.BillingClient.Api
 
 		public string Description => "";
 
-		public string Price => "";
+		public string Price { get; }
 	}
 }

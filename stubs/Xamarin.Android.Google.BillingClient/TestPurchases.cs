@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Android.Google.BillingClient (not served here): the test hook. Nothing is ever bought through
-// the stand-in; only a test's own call records a purchase that QueryPurchases then reports.
+// the stand-in; only a test's own call records a purchase that QueryPurchases then reports (and that the store stand-in,
+// stubs/Backend, verifies by its token).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -124,6 +124,7 @@ namespace Xamarin.Forms
 			{
 				Implementations[typeof(T)] = typeof(TImpl);
 				Instances.Remove(typeof(T));
+				Instances.Remove(typeof(TImpl));
 				if (!Types.Contains(typeof(TImpl)))
 					Types.Add(typeof(TImpl));
 			}

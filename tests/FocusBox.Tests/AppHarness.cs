@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
+using FocusBox.Controls.Levels;
 using FocusBox.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -42,8 +43,9 @@ namespace FocusBox.Tests
         public static string BackendUrl => backend.Url;
 
         /// <summary>Stops a running app, boots the device on <paramref name="dataFolder"/> (if null: a new temp folder and,
-        /// unless <paramref name="sameBackend"/>, a new backend), launches MainActivity and waits for the dashboard.</summary>
-        public static App Start(string dataFolder = null, bool sameBackend = false)
+        /// unless <paramref name="sameBackend"/>, a new backend), launches MainActivity and waits for the dashboard (closing
+        /// the level's welcome page with its primary action, unless <paramref name="keepWelcome"/>).</summary>
+        public static App Start(string dataFolder = null, bool sameBackend = false, bool keepWelcome = false)
         {
             Stop();
             if (dataFolder == null && !sameBackend || backend == null)
@@ -74,7 +76,9 @@ namespace FocusBox.Tests
             });
             FocusBox.Data.DeviceParameters.IsDebugMode = false;
             running = true;
-            WaitFor(() => DeviceHost.CurrentPage is DashboardPage, "the dashboard");
+            WaitFor(() => DeviceHost.CurrentPage is DashboardPage || DeviceHost.CurrentPage is WelcomeLevelPage, "the dashboard");
+            if (!keepWelcome && CurrentPage is WelcomeLevelPage)
+                Tap("WelcomePrimaryButtonId");
             Settle();
             return (App)Xamarin.Forms.Application.Current;
         }

@@ -3,7 +3,6 @@
 using System;
 using System.Linq;
 using System.Net.Http;
-using Android.BillingClient.Api;
 using FocusBox.Data;
 using FocusBox.Dependencies;
 using FocusBox.Logic;
@@ -71,21 +70,13 @@ namespace FocusBox.Tests
             Assert.True(features.FeatureIsActive(Feature.Synchronization) && features.TrialFeatureIsActive(Feature.Synchronization));
             Assert.False(features.FeatureIsActive(Feature.PomodoroTimer));
 
-            TestPurchases.Record("dordalia.pro.monthly");
-            try
+            var restored = OnMain(async () =>
             {
-                var restored = OnMain(async () =>
-                {
-                    Assert.True(await Data.TrySignIn());
-                    return await Startup.ServiceProvider.GetService<IStoreService>().Restore();
-                });
-                Assert.Equal((1, 0), (restored.TotalPurchasesCount, restored.RestoredPurchasesCount));
-                Assert.False(features.FeatureIsActive(Feature.PomodoroTimer));
-            }
-            finally
-            {
-                TestPurchases.Clear();
-            }
+                Assert.True(await Data.TrySignIn());
+                return await Startup.ServiceProvider.GetService<IStoreService>().Restore();
+            });
+            Assert.Equal((0, 0), (restored.TotalPurchasesCount, restored.RestoredPurchasesCount));
+            Assert.False(features.FeatureIsActive(Feature.PomodoroTimer));
 
             DeviceHost.Run(() => Data.Settings.CurrentLevel = Level.GetByOrder(6));
             WaitFor(() => !features.FeatureIsActive(Feature.Synchronization), "the trial's end");

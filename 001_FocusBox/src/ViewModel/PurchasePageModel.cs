@@ -37,13 +37,13 @@ namespace FocusBox.ViewModel
             }
         }
 
-        public IList<ProductCardModel> AllProductCardList { get; private set; } = new List<ProductCardModel>();
+        public IList<ProductCardModel> AllProductCardList { get; private set; }
 
-        public IList<ProductCardModel> ProductsCards => AllProductCardList.Where(x => IsYearly(x) == (PeriodType == PeriodType.Year)).ToList();
+        public IList<ProductCardModel> ProductsCards => AllProductCardList?.Where(x => IsYearly(x) == (PeriodType == PeriodType.Year)).ToList();
 
-        public IList<string> ProductsTitleMonthly => AllProductCardList.Where(x => !IsYearly(x)).Select(x => x.ProductInfo.Header).ToList();
+        public IList<string> ProductsTitleMonthly => AllProductCardList?.Where(x => !IsYearly(x)).Select(x => x.ProductInfo.Header).ToList();
 
-        public IList<string> ProductsTitleYearly => AllProductCardList.Where(IsYearly).Select(x => x.ProductInfo.Header).ToList();
+        public IList<string> ProductsTitleYearly => AllProductCardList?.Where(IsYearly).Select(x => x.ProductInfo.Header).ToList();
 
         /// <summary>
         /// Loads the products of the store; DataLoaded is raised when they are there
@@ -57,8 +57,8 @@ namespace FocusBox.ViewModel
                 AllProductCardList = (result.Products ?? new List<ProductStore>())
                     .Select(p => new ProductCardModel(p, purchases?.Any(x => x.ProductKey == p.ProductKey && x.State == PurchaseState.Purchased) == true))
                     .ToList();
-                OnPropertyChanged(nameof(AllProductCardList));
                 OnPropertyChanged(nameof(ProductsCards));
+                OnPropertyChanged(nameof(AllProductCardList));
                 OnPropertyChanged(nameof(ProductsTitleMonthly));
                 OnPropertyChanged(nameof(ProductsTitleYearly));
             }

@@ -11,7 +11,7 @@ namespace FocusBox.ViewModel
     /// </summary>
     public class WelcomeAction
     {
-        public static WelcomeAction GetStarted { get; } = new WelcomeAction(AppResources.GotIt, CloseWelcomePage);
+        public static WelcomeAction GetStarted { get; } = new WelcomeAction(XAMLResources.GET_STARTED, CloseWelcomePage);
 
         public static WelcomeAction Sync { get; } = new WelcomeAction(AppResources.SyncDialog_Title, async () =>
         {

@@ -18,6 +18,14 @@ namespace FocusBox
             if (_blockUIFrame == null)
             {
                 _blockUIFrame = new BlockUIFrame();
+                // over the page's own grid: moving the content into another would rebind all of it
+                if (Content is Grid contentGrid)
+                {
+                    Grid.SetRowSpan(_blockUIFrame, Math.Max(1, contentGrid.RowDefinitions.Count));
+                    contentGrid.Children.Add(_blockUIFrame);
+                    _blockUIFrame.BlockType = blockType;
+                    return;
+                }
                 var content = Content;
                 Content = null;
                 var grid = new Grid();

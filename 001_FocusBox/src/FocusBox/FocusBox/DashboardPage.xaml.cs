@@ -102,9 +102,7 @@ namespace FocusBox
         {
             var level = CurrentLevel;
             level.SetWelcomeScreenShown();
-            var tooltip = new Tooltip(this);
-            MainGrid.Children.Add(tooltip);
-            await tooltip.Show(level.WelcomeTitle, new Label { Text = level.WelcomeSubtitle }, new Label { Text = level.WelcomeFooter });
+            await Navigation.PushModalAsync(new Controls.Levels.WelcomeLevelPage(level));
         }
 
         public void HideTooltip(Tooltip tooltip)
