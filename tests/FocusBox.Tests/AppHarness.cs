@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
+using FocusBox.Controls.Levels;
 using FocusBox.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -45,8 +46,9 @@ namespace FocusBox.Tests
         public static string BackendFolder { get; private set; }
 
         /// <summary>Stops a running app, boots the device on <paramref name="dataFolder"/> (if null: a new temp folder and,
-        /// unless <paramref name="sameBackend"/>, a new backend), launches MainActivity and waits for the dashboard.</summary>
-        public static App Start(string dataFolder = null, bool sameBackend = false)
+        /// unless <paramref name="sameBackend"/>, a new backend), launches MainActivity and waits for the dashboard (closing
+        /// the level's welcome page with its primary action, unless <paramref name="keepWelcome"/>).</summary>
+        public static App Start(string dataFolder = null, bool sameBackend = false, bool keepWelcome = false)
         {
             Stop();
             if (dataFolder == null && !sameBackend || backend == null)
@@ -77,9 +79,19 @@ namespace FocusBox.Tests
             });
             FocusBox.Data.DeviceParameters.IsDebugMode = false;
             running = true;
-            WaitFor(() => DeviceHost.CurrentPage is DashboardPage, "the dashboard");
+            WaitFor(() => DeviceHost.CurrentPage is DashboardPage || DeviceHost.CurrentPage is WelcomeLevelPage, "the dashboard");
+            if (!keepWelcome && CurrentPage is WelcomeLevelPage)
+                CloseLevelWelcome();
             Settle();
             return (App)Xamarin.Forms.Application.Current;
+        }
+
+        /// <summary>Waits for the welcome page of a level just reached and closes it with its primary action.</summary>
+        public static void CloseLevelWelcome()
+        {
+            WaitFor(() => DeviceHost.CurrentPage is WelcomeLevelPage, "the level's welcome page");
+            Tap("WelcomePrimaryButtonId");
+            WaitFor(() => DeviceHost.CurrentPage is DashboardPage, "the dashboard after the welcome page");
         }
 
         /// <summary>Pauses, stops and destroys the activity, and ends the process: the app's timer ticks no more.</summary>

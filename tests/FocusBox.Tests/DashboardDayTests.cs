@@ -55,6 +55,7 @@ namespace FocusBox.Tests
                 Tap("AddBoxesTitle");
                 Tap("AddBoxesSave");
             }
+            CloseLevelWelcome();
             int chartSum() => Visible(Find("ChartContainer")).OfType<SimpleCol>().Sum(c => c.Progress.Dordalia);
             WaitFor(() => chartSum() == 500, "the chart of five boxes");
 

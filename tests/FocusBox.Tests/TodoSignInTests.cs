@@ -68,6 +68,7 @@ namespace FocusBox.Tests
             DeviceHost.Run(() => ((Switch)Find("IsConnectedSwitch_Home")).IsToggled = true);
             Tap("SaveButton");
             Assert.True(DeviceHost.Back());
+            CloseLevelWelcome();
             WaitFor(() => CurrentPage is DashboardPage && Texts().Contains("Buy milk") && Texts().Contains("Call mom"), "the list's tasks on the context");
         }
 
