@@ -138,6 +138,14 @@ namespace FocusBox.Example
                     else
                         alert.TrySetResult(parts[0] == "accept");
                     break;
+                case "home":
+                    AndroidDevice.Pause();
+                    AndroidDevice.Stop();
+                    Screen.WriteLine("the app is in the background");
+                    return true;
+                case "open":
+                    AndroidDevice.Resume();
+                    break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg ?? "1")));
                     break;
@@ -162,7 +170,7 @@ namespace FocusBox.Example
                         .ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "")));
                     break;
                 default:
-                    Screen.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, wait <seconds>, notifications, push <title> <body>, push-data <key>=<value>..., task <google|microsoft|todoist> <list> <title> [due yyyy-mm-dd], quit");
+                    Screen.WriteLine("commands: show, tap <name|text>, type <name> <text>, toggle <name>, pick <name> <index>, back, accept, cancel, home, open, wait <seconds>, notifications, push <title> <body>, push-data <key>=<value>..., task <google|microsoft|todoist> <list> <title> [due yyyy-mm-dd], quit");
                     return true;
             }
             Settle(400);
@@ -206,7 +214,7 @@ namespace FocusBox.Example
             Entry entry => string.IsNullOrEmpty(entry.Text) ? entry.Placeholder : entry.Text,
             SearchBar search => search.Text,
             Switch toggle => toggle.IsToggled ? "[on]" : "[off]",
-            Picker picker => "[" + picker.SelectedItem + "]",
+            Picker picker => "[" + (picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : "") + "]",
             TimePicker timePicker => "[" + timePicker.Time.ToString(@"hh\:mm") + "]",
             Image image => "<" + (image.Source as FileImageSource)?.File + ">",
             _ => null

@@ -84,5 +84,21 @@ namespace FocusBox.Tests
             Assert.False(DeviceHost.Run(() => AppData.Dashboard.HasNotCompletedContext));
             Assert.DoesNotContain("Recent session", Texts());
         }
+
+        [Fact]
+        public void ScheduledContextOfferedOnResumeLosesItsAlarmOnTheCard()
+        {
+            Start();
+            AppJobTests.CreateScheduledContext("Morning", (ViewModel.AppData.Now + TimeSpan.FromMinutes(1)).TimeOfDay);
+            Tap("SaveButton");
+            WaitFor(() => Texts().Contains("baseline_alarm_black_18.png"), "the scheduled context's card");
+
+            AndroidDevice.Pause();
+            AndroidDevice.Stop();
+            ViewModel.AppData.CurrentTimeOffset = TimeSpan.FromMinutes(2);
+            AndroidDevice.Resume();
+            WaitFor(() => AppData.Dashboard.NotCompletedContext?.Name == "Morning" && !Texts().Contains("baseline_alarm_black_18.png"),
+                "the session offered and the card without its alarm", 5);
+        }
     }
 }

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using FocusBox.Data;
+using FocusBox.Data.Todo;
 using FocusBox.Logic;
 using Xamarin.Essentials.Internals;
 using Xamarin.Forms;
@@ -73,14 +74,20 @@ namespace FocusBox.Tests
         }
 
         [Fact]
-        public void AppleSignInOnTheAccountPageComesBackThroughTheRedirectActivityAndSignsTheUserIn()
+        public void AppleSignInCancelledInTheBrowserEndsAndASecondOneComesBackThroughTheRedirectActivityAndSignsTheUserIn()
         {
             Start();
             DeviceHost.Run(() => { _ = AppData.TrySyncAndLoadData(null); });
             WaitFor(() => CurrentPage is AccountPage, "the account page");
             Tap("Apple");
             Tap("SignInButton");
+            WaitFor(() => opened != null, "the browser");
+            opened = null;
+            TodoProvider.Authenticator.OnCancelled();
+            WaitFor(() => Texts().Contains("SIGN IN"), "the sign-in to end");
+            Assert.False(DeviceParameters.IsLoggedIn);
 
+            Tap("SignInButton");
             SignInInBrowser();
             WaitFor(() => DeviceParameters.IsLoggedIn && Texts().Contains("SIGN OUT"), "the signed-in account page");
             Assert.Equal("user@apple.example", DeviceParameters.UserName);

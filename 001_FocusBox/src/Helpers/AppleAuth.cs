@@ -112,7 +112,7 @@ namespace FocusBox.Helpers
         {
             var tcs = new TaskCompletionSource<T>();
             var authenticator = CreateAzureAuthenticator();
-            authenticator.Error += (sender, args) =>
+            authenticator.AuthError += (sender, args) =>
             {
                 // If an error occurs, the user is not signed in.
                 AuthorizationException = new AppleAuthorizationException(args.Message, args.Exception);

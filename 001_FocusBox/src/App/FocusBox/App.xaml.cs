@@ -94,6 +94,10 @@ namespace FocusBox
             }
             await AppData.Dashboard.StartNewDayIfPassed();
             await LoadInterruptedContext();
+            if (CurrentPage == AppData.Dashboard.Page)
+            {
+                AppData.Dashboard.Page.InitLevelDependentControls();
+            }
         }
 
         /// <summary>

@@ -550,11 +550,12 @@ namespace FocusBox.Data.Todo
             public AzureAuthenticatorWithParams(string clientId, string scope, Uri authorizeUrl, Uri redirectUrl, GetUsernameAsyncFunc getUsernameAsync = null, bool isUsingNativeUI = false, Dictionary<string, string> additionalParams = null) : base(clientId, scope, authorizeUrl, redirectUrl, getUsernameAsync, isUsingNativeUI)
             {
                 _additionalParams = additionalParams;
+                Completed += (sender, args) => AuthCompleted?.Invoke(sender, args);
             }
             public AzureAuthenticatorWithParams(string clientId, string clientSecret, string scope, Uri authorizeUrl, Uri redirectUrl, Uri accessTokenUrl, GetUsernameAsyncFunc getUsernameAsync = null, bool isUsingNativeUI = false, Dictionary<string, string> additionalParams = null) : base(clientId, clientSecret, scope, authorizeUrl, redirectUrl, accessTokenUrl, getUsernameAsync, isUsingNativeUI)
             {
                 _additionalParams = additionalParams;
-
+                Completed += (sender, args) => AuthCompleted?.Invoke(sender, args);
             }
 
             protected override void OnCreatingInitialUrl(IDictionary<string, string> query)
