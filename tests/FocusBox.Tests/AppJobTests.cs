@@ -127,6 +127,24 @@ namespace FocusBox.Tests
         }
 
         [Fact]
+        public void ScheduledContextDeletedOnAnotherDeviceIsUnscheduledAtTheNextStart()
+        {
+            Start();
+            string folder = DataFolder;
+            CreateScheduledContext("Morning", (FocusBox.ViewModel.AppData.Now + TimeSpan.FromHours(3)).TimeOfDay);
+            Tap("SaveButton");
+            WaitFor(() => CurrentPage is DashboardPage, "the dashboard");
+            // gone from the store as a sync takes it, while this device still holds the schedule
+            var morning = DeviceHost.Run(() => AppData.Dashboard.FocusContexts.Single(c => c.Name == "Morning"));
+            DatabaseTests.OnMain(() => AppData.DeleteContextLocal(morning));
+
+            Start(folder);
+            Assert.False(DeviceParameters.IsScheduledContextExists);
+            Assert.DoesNotContain(AndroidDevice.Alarms, a => a.Component == typeof(ScheduledNotificatorReceiver).FullName
+                && a.Intent.GetIntExtra("id", -1) == (int)NotificationType.ScheduledContextStart);
+        }
+
+        [Fact]
         public void FocusAlarmWakesTheAppAfterSleepAndTheTimerGoesOn()
         {
             Start();
@@ -139,6 +157,7 @@ namespace FocusBox.Tests
             Assert.Equal("Stopped", ActivityState());
             DeviceHost.Run(() => { TestsHelpers.AppDataUITestsExtensions.SetCurrentChunkPreTimeout(AppData, 2); return 0; });
             WaitFor(() => ActivityState() == "Resumed", "the alarm to bring the app back", 10);
+            WaitFor(() => Android.OS.PowerManager.HeldWakeLocks == 0, "the alarm's wake lock to be released", 10);
 
             WaitFor(() => AppData.Timer.TimerState == TimerState.Packing, "packing after the focus ended");
             Assert.IsType<TimerPage>(CurrentPage);

@@ -28,6 +28,7 @@ namespace FocusBox.Tests
 
             WaitFor(() => AppData.Dashboard.Current.DateFrom == ViewModel.AppData.Now.Date, "the new day period");
             Tap("HistoryButton");
+            WaitFor(() => Texts(Find("HistoryContainer")).Contains("+100"), "the packed box in the history");
             Assert.Single(Texts(Find("HistoryContainer")), t => t == "+100");
             var card = DeviceHost.Run(() => AppData.Dashboard.FocusContexts.Single().Current);
             Assert.Equal((1, 100), (card.FocusCount, card.Dordalia));

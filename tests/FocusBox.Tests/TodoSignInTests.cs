@@ -71,6 +71,18 @@ namespace FocusBox.Tests
             Assert.True(DeviceHost.Back());
             CloseLevelWelcome();
             WaitFor(() => CurrentPage is DashboardPage && Texts().Contains("Buy milk") && Texts().Contains("Call mom"), "the list's tasks on the context");
+
+            // the task in the timer: its complete tooltip opens again after it was closed
+            AppJobTests.StartFocus("Play Buy milk");
+            for (int i = 0; i < 2; i++)
+            {
+                Tap("TodoTimer");
+                Settle();
+                Assert.Contains(FocusBox.Resx.TooltipResources.CreateCompleteTask_Title, Texts());
+                Tap("HideButton");
+                Settle();
+                Assert.DoesNotContain(FocusBox.Resx.TooltipResources.CreateCompleteTask_Title, Texts());
+            }
         }
 
         [Fact]

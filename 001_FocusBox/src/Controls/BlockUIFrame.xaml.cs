@@ -33,6 +33,7 @@ namespace FocusBox.Controls {
                 case BlockType.Syncing:
                     blockItem.CancelMessage.IsVisible = true;
                     blockItem.WaitMessage.Text = AppResources.PleaseWait + "\r\n" + AppResources.Sync_InProgress;
+                    blockItem.CancelMessage.GestureRecognizers.Clear();
                     blockItem.CancelMessage.GestureRecognizers.Add(
                         new TapGestureRecognizer()
                         { Command = new Command(blockItem.CancelSync) });

@@ -59,6 +59,8 @@ namespace FocusBox
 
             BlockUI(BlockType.Syncing);
             await AppData.SaveLocal(localContext: Context);
+            if (_isNewContextCreating)
+                Dashboard.FocusContexts.Insert(0, Context);
             if (ReminderSwitch.IsToggled)
             {
                 var scheduleNewContext = true;
@@ -89,7 +91,6 @@ namespace FocusBox
 
             if (_isNewContextCreating)
             {
-                Dashboard.FocusContexts.Insert(0, Context);
                 App.TraceCustomEvent("NewContext");
             }
             else

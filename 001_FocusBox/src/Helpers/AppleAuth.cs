@@ -152,8 +152,7 @@ namespace FocusBox.Helpers
                         tcs.TrySetException(ex);
                     }
 
-                    if (locked != null)
-                        tcs.TrySetResult(locked);
+                    tcs.TrySetResult(locked);
                 }
                 else
                 {

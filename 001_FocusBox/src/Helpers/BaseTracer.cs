@@ -46,6 +46,7 @@ namespace FocusBox.Helpers
             {
                 log.AppendLine(item);
             }
+            collectedLogs.Clear();
 
             CurrentApp.LogError(new CollectedClientLogs(log.ToString()), "", true);
         }

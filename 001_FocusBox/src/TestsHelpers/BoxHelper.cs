@@ -66,7 +66,7 @@ namespace FocusBox.TestsHelpers
             for (var i = 0; i < totalChunks; ++i)
             {
                 var count = Focused + Distracted + Idle;
-                var random1 = random.Next(count - 1);
+                var random1 = random.Next(count);
                 var type = ChunkType.Focused;
                 while (Focused + Distracted + Idle > 0)
                 {

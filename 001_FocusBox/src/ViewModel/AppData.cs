@@ -954,7 +954,7 @@ namespace FocusBox.ViewModel
                 return;
             }
 
-            var scheduledContext = GetContextById(DeviceParameters.ScheduledContextId);
+            var scheduledContext = Dashboard.FocusContexts.FirstOrDefault(x => x.Id.Equals(DeviceParameters.ScheduledContextId, StringComparison.InvariantCultureIgnoreCase));
             if (scheduledContext == null)
             {
                 DeviceParameters.ResetScheduledContext();
@@ -1435,7 +1435,7 @@ namespace FocusBox.ViewModel
                 lastDayDordalia = await database.GetDordalia(null,
                     lastChunkEndTime.Value.Date, lastChunkEndTime.Value.Date.AddDays(1));
                 weekOldDordalia = await database.GetDordalia(null,
-                    lastChunkEndTime.Value.Date, lastChunkEndTime.Value.Date.AddDays(7));
+                    lastChunkEndTime.Value.Date.AddDays(-6), lastChunkEndTime.Value.Date.AddDays(1));
             }
             var pnsHandle = DependencyService.Get<IPushServiceRegistrator>().PnsHandle;
             DeviceActivity.Instance.Update(lastChunkEndTime, totalDordalia, lastDayDordalia, weekOldDordalia, pnsHandle);

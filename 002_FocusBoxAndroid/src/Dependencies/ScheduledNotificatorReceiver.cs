@@ -124,7 +124,7 @@ namespace FocusBox.Droid.Dependencies
 					PowerManager pm = (PowerManager)context.GetSystemService(Context.PowerService);
 					var wakeLock = pm.NewWakeLock(WakeLockFlags.Full | WakeLockFlags.AcquireCausesWakeup, "TAG");
 #pragma warning restore CS0618 // Type or member is obsolete
-					wakeLock.Acquire();
+					wakeLock.Acquire(5000);
 				}
 				catch (Exception exception)
 				{

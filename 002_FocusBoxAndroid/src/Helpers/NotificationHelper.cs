@@ -40,7 +40,7 @@ namespace FocusBox.Droid.Helpers
 			// Pass on the tap to our app by creating a new Intent
 			var intent = new Intent("android.intent.action.CLICK"); 
 			intent.AddFlags(ActivityFlags.NewTask);
-			PendingIntent pendingIntent = PendingIntent.GetActivity(Platform.CurrentActivity, 0, intent, PendingIntentFlags.CancelCurrent | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
+			PendingIntent pendingIntent = PendingIntent.GetActivity(context, 0, intent, PendingIntentFlags.CancelCurrent | PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
 
 			// Check whether current notification should be a sticky one
 			bool enableOnGoing = notificationType == NotificationType.IsOngoing;

@@ -50,7 +50,7 @@ namespace FocusBox.Controls.Todo
             }
 
             var sortOrder = this.TotoItemsList.Children.Count > 0
-                ? ((this.TotoItemsList.Children[this.TotoItemsList.Children.Count - 1]).BindingContext as TodoItem).SortOrder
+                ? ((this.TotoItemsList.Children[this.TotoItemsList.Children.Count - 1]).BindingContext as TodoItem).SortOrder + 1
                 : 1;
 
             var todoItem = new TodoItem

@@ -171,7 +171,8 @@ namespace FocusBox.Controls.Tooltips
 
             _timerPage?.Expand();
 
-            CurrentOpenTooltip?.Hide(CurrentOpenTooltip, EventArgs.Empty);
+            if (CurrentOpenTooltip != this)
+                CurrentOpenTooltip?.Hide(CurrentOpenTooltip, EventArgs.Empty);
             TranslationY = -300;
             IsVisible = true;
             this.TranslateTo(0, 0, 250, Easing.SinInOut);
@@ -187,7 +188,8 @@ namespace FocusBox.Controls.Tooltips
                 Grid.SetRowSpan(this, grid.RowDefinitions.Count);
             }
                 
-            _grid.Children.Add(this);
+            if (!_grid.Children.Contains(this))
+                _grid.Children.Add(this);
 
             if (Device.RuntimePlatform == Device.UWP)
             {

@@ -254,7 +254,9 @@ namespace FocusBox.Data
             var c = new Context()
             {
                 Id = context.Id,
+                Name = context.Name,
                 IncompleteIdleTimeSeconds = (int) context.IncompleteIdleTime.TotalSeconds,
+                TodoBindings = JsonConvert.SerializeObject(context.TodoBindings)
             };
             if (context.LastActivityTime != null)
             {

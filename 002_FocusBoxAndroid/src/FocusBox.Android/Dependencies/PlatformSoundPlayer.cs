@@ -1,4 +1,5 @@
 using FocusBox.Dependencies;
+using Android.Content.Res;
 using Android.Media;
 using System;
 using Android.App;
@@ -13,10 +14,15 @@ namespace FocusBox.Droid.Dependencies
         public PlatformSoundPlayer()
         {
             mediaPlayer = new MediaPlayer();
+            mediaPlayer.Prepared += (s, e) =>
+            {
+                mediaPlayer.Start();
+            };
         }
 
         public void PlaySound(string resourceName)
         {
+            AssetFileDescriptor assetsFd = null;
             try
             {
                 if (resourceName == null || mediaPlayer == null)
@@ -25,7 +31,7 @@ namespace FocusBox.Droid.Dependencies
                 }
 
                 string filenameWithoutExtension = resourceName;
-                var assetsFd = Android.App.Application.Context.Assets.OpenFd("audio/" + filenameWithoutExtension);
+                assetsFd = Android.App.Application.Context.Assets.OpenFd("audio/" + filenameWithoutExtension);
 
                 mediaPlayer.Reset();
 
@@ -45,15 +51,14 @@ namespace FocusBox.Droid.Dependencies
 
                 mediaPlayer.SetDataSource(assetsFd.FileDescriptor, assetsFd.StartOffset, length);
                 mediaPlayer.Prepare();
-
-                mediaPlayer.Prepared += (s, e) =>
-                {
-                    mediaPlayer.Start();
-                };
             }
             catch (Exception ex)
             {
                 (global::Xamarin.Forms.Application.Current as App)?.LogError(ex);
+            }
+            finally
+            {
+                assetsFd?.Close();
             }
         }
     }

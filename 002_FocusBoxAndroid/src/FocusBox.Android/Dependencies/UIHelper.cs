@@ -42,8 +42,8 @@ namespace FocusBox.Droid.Dependencies
                 rateIntent.AddFlags(ActivityFlags.ClearWhenTaskReset);
 #pragma warning restore CS0618 // Type or member is obsolete
             }
-            rateIntent.SetFlags(ActivityFlags.ClearTop);
-            rateIntent.SetFlags(ActivityFlags.NewTask);
+            rateIntent.AddFlags(ActivityFlags.ClearTop);
+            rateIntent.AddFlags(ActivityFlags.NewTask);
 
             return rateIntent;
         }

@@ -1,4 +1,5 @@
-// Stand-in for Mono.Android (not served here): android.os.PowerManager. Wake locks are counted; the app is not
+// Stand-in for Mono.Android (not served here): android.os.PowerManager. Wake locks are counted (one acquired with a
+// timeout is released when it runs out); the app is not
 // exempt from battery optimizations until the device says so.
 using System;
 
@@ -25,6 +26,20 @@ namespace Android.OS
 				IsHeld = true;
 				lock (typeof(PowerManager))
 					HeldWakeLocks++;
+			}
+
+			public void Acquire(long timeout)
+			{
+				Acquire();
+				System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(timeout)).ContinueWith(_ =>
+				{
+					lock (typeof(PowerManager))
+						if (IsHeld)
+						{
+							IsHeld = false;
+							HeldWakeLocks--;
+						}
+				});
 			}
 		}
 	}

@@ -35,6 +35,8 @@ namespace FocusBox.Controls.Dashboard
             if (details == null)
             {
                 FocusContext.TodoItems = await AppData.GetTodoItems(AppData.Now.Date, FocusContext.Id);
+                if (details != null)
+                    return;
                 details = new ContextDetails(FocusContext, dashboardGrid) { IsVisible = false };
                 MainContainer.Children.Add(details);
             }

@@ -111,12 +111,12 @@ namespace FocusBox.Data.Todo
             });
         }
 
-        private Task<T> ExecuteWithTimeout<T>(Func<CancellationToken, Task<T>> actionToExecute)
+        private async Task<T> ExecuteWithTimeout<T>(Func<CancellationToken, Task<T>> actionToExecute)
         {
             try
             {
                 this.cancellationTokenSource = new CancellationTokenSource(this.requestTimeoutMillececonds);
-                return actionToExecute(cancellationTokenSource.Token);
+                return await actionToExecute(cancellationTokenSource.Token);
             }
             catch (Exception ex)
             {
@@ -127,7 +127,7 @@ namespace FocusBox.Data.Todo
             {
                 cancellationTokenSource?.Dispose();
             }
-            return null;
+            return default;
         }
 
         protected abstract Task<IEnumerable<TodoList>> GetLists(CancellationToken cancellationToken);
@@ -240,9 +240,17 @@ namespace FocusBox.Data.Todo
         {
             if (args.IsAuthenticated)
             {
-                OAuth2Account = args.Account;
-                StoreOAuth2Account();
-                await onAuthComplete();
+                try
+                {
+                    OAuth2Account = args.Account;
+                    StoreOAuth2Account();
+                    await onAuthComplete();
+                }
+                catch (Exception e)
+                {
+                    CurrentApp.LogError(e);
+                    App.DisplayAppInfoAlert(IssuesTextResources.Warning, string.Format(IssuesTextResources.Todo_CantAuthFormat + TooltipControl.Support_Contacts, Name), AppResources.Close, "OnAuthoruzationCompleted");
+                }
             }
         }
 
@@ -444,6 +452,7 @@ namespace FocusBox.Data.Todo
             if (result)
             {
                 todoItem.CompleteDate = null;
+                todoItem.TaskStatus = TodoTaskStatus.NotStarted;
             }
             return result;
         }

@@ -120,6 +120,7 @@ namespace FocusBox.Controls.Levels
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            CrossMediaManager.Current.MediaPlayer.AfterPlaying -= MediaPlayer_AfterPlaying;
             StopPlayerOnMainThread();
         }
     }

@@ -31,5 +31,7 @@ namespace Android.Content.Res
 		public long Length { get; }
 
 		public long DeclaredLength { get; }
+
+		public void Close() { }
 	}
 }

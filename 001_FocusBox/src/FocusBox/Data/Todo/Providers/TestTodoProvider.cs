@@ -95,6 +95,10 @@ namespace FocusBox.Data.Todo.Providers
             {
                 todoItem.TaskStatus = TodoTaskStatus.Completed;
             }
+            else
+            {
+                todoItem.TaskStatus = TodoTaskStatus.NotStarted;
+            }
             return true;
         }
     }

@@ -67,11 +67,10 @@ namespace FocusBox
         private void OnTextChanged(object sender, EventArgs e)
         {
             var searchbar = (SearchBar) sender;
-            if (searchbar.Text.Length < 3) return;
 
             foreach (var item in SessionEvents)
             {
-                if ( item.Title.ToLowerInvariant().Contains(searchbar.Text.ToLowerInvariant()) )
+                if ( searchbar.Text.Length >= 3 && item.Title.ToLowerInvariant().Contains(searchbar.Text.ToLowerInvariant()) )
                 {
                     item.BackgroundColor = Color.Red;
                 }
