@@ -52,19 +52,19 @@ namespace FocusBox.Droid.Dependencies
 
 			switch (id)
 			{
-				case 2:
+				case (int)NotificationType.ContextReminder:
 					{
 						Notification.Builder builder = NotificationHelper.BuildNotification(context, title, message, (NotificationType)id);
 						Notification notification = builder.Build();
-						NotificationHelper.ShowNotification(notification, 2);
+						NotificationHelper.ShowNotification(notification, id);
 						break;
 					}
-				case 0:
+				case (int)NotificationType.TimerState:
 					{
 						OpenMainActivity();
 						break;
 					}
-				case 3:
+				case (int)NotificationType.ScheduledContextStart:
 					{
 						OpenMainActivity();
 						break;
@@ -81,7 +81,7 @@ namespace FocusBox.Droid.Dependencies
 			try
 			{
 				Vibrator vibrator = (Vibrator)context.GetSystemService(Context.VibratorService);
-				if ((int)Build.VERSION.SdkInt >= 26)
+				if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 				{
 					vibrator.Vibrate(VibrationEffect.CreateOneShot(1000, VibrationEffect.DefaultAmplitude));
 				}
@@ -115,7 +115,7 @@ namespace FocusBox.Droid.Dependencies
 				}
 
 
-			bool disableWakeUp = id == 2;
+			bool disableWakeUp = id == (int)NotificationType.ContextReminder;
 			if (disableWakeUp == false)
 				try
 				{

@@ -56,7 +56,7 @@ namespace FocusBox.Droid.Helpers
 				.SetAutoCancel(true) // Dismiss the notification from the notification area when the user clicks on it
 				.SetColor(Colors.FocusColorAlt.ToAndroid().ToArgb());
 
-			if ((int)Build.VERSION.SdkInt >= 26)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
 			{
 				string currentChannelId;
 				switch (notificationType)
@@ -78,8 +78,8 @@ namespace FocusBox.Droid.Helpers
 						break;
 				}
 
-				bool LigthOn = notificationType != NotificationType.ZeroTime;
-				var channelId = CreateChannel(currentChannelId, LigthOn);
+				bool lightOn = notificationType != NotificationType.ZeroTime;
+				var channelId = CreateChannel(currentChannelId, lightOn);
 				if (!string.IsNullOrEmpty(channelId))
 				{
 					builder.SetChannelId(channelId);
@@ -100,9 +100,9 @@ namespace FocusBox.Droid.Helpers
 			return builder;
 		}
 
-		internal static string CreateChannel(string channelId, bool LigthOn = false)
+		internal static string CreateChannel(string channelId, bool lightOn = false)
 		{
-			if ((int)Build.VERSION.SdkInt >= 26 && notificationChannelIds.ContainsKey(channelId))
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.O && notificationChannelIds.ContainsKey(channelId))
 			{
 				// Creating channel is needed only once. We are caching this fact.
 				if (!notificationChannelIds[channelId])
@@ -117,7 +117,7 @@ namespace FocusBox.Droid.Helpers
 					// Disable default notification sound
 					channel.SetSound(null, null);
 					// Enable lights
-					channel.EnableLights(LigthOn);
+					channel.EnableLights(lightOn);
 					channel.LightColor = Colors.FocusColor.ToAndroid().ToArgb();
 					// Register channel 
 					var notificationManager = (NotificationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NotificationService);

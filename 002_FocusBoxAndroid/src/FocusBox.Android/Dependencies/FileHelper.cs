@@ -16,15 +16,12 @@ namespace FocusBox.Droid.Dependencies
 
         public string GetAbsoluteFilePath(string filename)
         {
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), filename);
-            return path;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), filename);
         }
 
         public string GetExceptionsPath()
         {
-            var dir = mainActivity.GetExternalFilesDir("BoxByBoxErrorLogs").AbsolutePath;
-
-            return dir;
+            return mainActivity.GetExternalFilesDir("BoxByBoxErrorLogs").AbsolutePath;
         }
     }
 }

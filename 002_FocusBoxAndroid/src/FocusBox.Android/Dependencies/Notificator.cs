@@ -46,14 +46,14 @@ namespace FocusBox.Droid.Dependencies
 
         public void CancelAllScheduled()
         {
-            KeyValuePair<int, PendingIntent> pendingIntents = _scheduledNotifications.FirstOrDefault();
+            KeyValuePair<int, PendingIntent> scheduledNotification = _scheduledNotifications.FirstOrDefault();
 
-            while (pendingIntents.Value is not null)
+            while (scheduledNotification.Value is not null)
             {
-                alarmManager.Cancel(pendingIntents.Value);
-                _scheduledNotifications.Remove(pendingIntents.Key);
+                alarmManager.Cancel(scheduledNotification.Value);
+                _scheduledNotifications.Remove(scheduledNotification.Key);
 
-                pendingIntents = _scheduledNotifications.FirstOrDefault();
+                scheduledNotification = _scheduledNotifications.FirstOrDefault();
             }
 
             _pendingIntentIdTypeMapping.Clear();

@@ -30,8 +30,7 @@ namespace FocusBox.Droid.Dependencies
                     return;
                 }
 
-                string filenameWithoutExtension = resourceName;
-                assetsFd = Android.App.Application.Context.Assets.OpenFd("audio/" + filenameWithoutExtension);
+                assetsFd = Android.App.Application.Context.Assets.OpenFd("audio/" + resourceName);
 
                 mediaPlayer.Reset();
 

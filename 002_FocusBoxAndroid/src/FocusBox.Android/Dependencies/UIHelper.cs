@@ -32,7 +32,7 @@ namespace FocusBox.Droid.Dependencies
             Intent rateIntent = new Intent(Intent.ActionView, Uri.Parse(url));
             rateIntent.AddFlags(ActivityFlags.NoHistory | ActivityFlags.MultipleTask);
 
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 rateIntent.AddFlags(ActivityFlags.NewDocument);
             }
@@ -178,10 +178,9 @@ namespace FocusBox.Droid.Dependencies
         public bool IsIgnoreBatteryOptimizationsEnabled()
         {
             string packageName = _context.PackageName;
-            PowerManager pwrm = Android.App.Application.Context.GetSystemService(Context.PowerService) as PowerManager;
-            bool isPermissionEnabled = pwrm.IsIgnoringBatteryOptimizations(packageName);
+            PowerManager powerManager = Android.App.Application.Context.GetSystemService(Context.PowerService) as PowerManager;
 
-            return isPermissionEnabled;
+            return powerManager.IsIgnoringBatteryOptimizations(packageName);
         }
 
         public bool IsAlarmPermissionEnabled()
@@ -217,11 +216,11 @@ namespace FocusBox.Droid.Dependencies
             if (isPermissionEnabled?.Invoke() != true)
             {
                 string packageName = _context.PackageName;
-                Intent Action = new Intent();
-                Action.SetAction(permissionActionName);
-                Action.SetData(Uri.Parse("package:" + packageName));
+                Intent intent = new Intent();
+                intent.SetAction(permissionActionName);
+                intent.SetData(Uri.Parse("package:" + packageName));
 
-                _context.StartActivity(Action);
+                _context.StartActivity(intent);
             }
         }
     }
