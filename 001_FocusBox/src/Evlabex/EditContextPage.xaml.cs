@@ -36,7 +36,7 @@ namespace FocusBox
             {
                 ReminderSwitch.IsToggled = true;
                 ScheduledContextTimeOfDayTimePicker.Time = DeviceParameters.ScheduledContextStartTime?.TimeOfDay ?? new TimeSpan();
-                ReminderTimeSpansPicker.SelectedItem = DeviceParameters.ReminderMinutesBeforeScheduledContext;
+                ReminderTimeSpansPicker.SelectedItem = DeviceParameters.ReminderHoursBeforeScheduledContext;
             }
 
             SaveButton.GestureRecognizers.Add(new TapGestureRecognizer() { Command = new Command(() => SaveContext()) });
@@ -74,7 +74,7 @@ namespace FocusBox
                     DeviceParameters.ScheduledContextStartTime = ScheduledContextTimeOfDayTimePicker.Time > AppData.Now.TimeOfDay ?
                             AppData.Now.Date + ScheduledContextTimeOfDayTimePicker.Time :
                             AppData.Now.Date.AddDays(1) + ScheduledContextTimeOfDayTimePicker.Time;
-                    DeviceParameters.ReminderMinutesBeforeScheduledContext = (float)ReminderTimeSpansPicker.SelectedItem;
+                    DeviceParameters.ReminderHoursBeforeScheduledContext = (float)ReminderTimeSpansPicker.SelectedItem;
                     DeviceParameters.ScheduledContextId = Context.Id;
                     AppData.TryScheduleNotificationsForScheduledContext();
                     App.TraceCustomEvent("CreateScheduledContext");

@@ -73,7 +73,7 @@ namespace FocusBox.Helpers
 
         protected override string TaskUpdateUriScheme => string.Empty;
 
-        protected override bool IsReopenReccuringTaskEnabled => false;
+        protected override bool IsReopenRecurringTaskEnabled => false;
 
         private bool CanSaveCredentials => true;
 
@@ -137,11 +137,11 @@ namespace FocusBox.Helpers
                         storage.StoreOAuth2Account(args.Account, Name);
                     }
 
-                    T locked = default;
+                    T result = default;
                     try
                     {
                         EnabledForUser = true;
-                        locked = await onAuthComplete();
+                        result = await onAuthComplete();
                     }
                     catch (Exception ex)
                     {
@@ -152,7 +152,7 @@ namespace FocusBox.Helpers
                         tcs.TrySetException(ex);
                     }
 
-                    tcs.TrySetResult(locked);
+                    tcs.TrySetResult(result);
                 }
                 else
                 {

@@ -32,10 +32,10 @@ namespace FocusBox.Helpers
         }
 
         private string FormatDateForLogName()
-            => string.Format($@"error{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt");
+            => $@"error{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
         
         private string FormatLogPrefix()
-            => string.Format($"{DateTime.Now:O}: ");
+            => $"{DateTime.Now:O}: ";
 
         public void LogError(Exception ex)
         {
@@ -117,7 +117,7 @@ namespace FocusBox.Helpers
 
         public void LogMessage(string message)
         {
-            var fileName = string.Format($@"log{DateTime.Now:yyyy-MM-dd}.txt");
+            var fileName = $@"log{DateTime.Now:yyyy-MM-dd}.txt";
 
             WriteToLogFile(message, "Info", fileName);
         }

@@ -319,7 +319,7 @@ namespace FocusBox.ViewModel
                 return false;
             }
 
-            if (result != AuthorizationResult.Success)
+            if (result != AuthorizationResult.Successful)
             {
                 var isUnfinishedAuthorization = result == AuthorizationResult.UnfinishedAuthorization;
                 var signInIssueMessage = Device.RuntimePlatform == Device.UWP & isUnfinishedAuthorization ?
@@ -967,7 +967,7 @@ namespace FocusBox.ViewModel
             ScheduleContextStartNotification(scheduledContextName, delayForStart, DeviceParameters.ScheduledContextStartTime.Value);
 
             var delayForPreStartReminder = delayForStart - DeviceParameters.ReminderTimeSpanBeforeScheduledContext;
-            if (DeviceParameters.ReminderMinutesBeforeScheduledContext == 0
+            if (DeviceParameters.ReminderHoursBeforeScheduledContext == 0
                 || delayForPreStartReminder <= TimeSpan.Zero)
             {
                 // nothing to do
@@ -994,7 +994,7 @@ namespace FocusBox.ViewModel
 
         private void ScheduleContextReminderNotification(string contextName, TimeSpan delay)
         {
-            var hoursLeft = HoursStringFormatTranslator.HoursToHumanReadableFormat(DeviceParameters.ReminderMinutesBeforeScheduledContext);
+            var hoursLeft = HoursStringFormatTranslator.HoursToHumanReadableFormat(DeviceParameters.ReminderHoursBeforeScheduledContext);
 
             SchedulePlatformNotification(
                 string.Format(NotificationsResources.ScheduledContext_Reminder_Message, contextName, hoursLeft),
@@ -1417,7 +1417,7 @@ namespace FocusBox.ViewModel
         {
             if (App.IsUITestRun)
                 return;
-            if (!DeviceParameters.IsSendingDeviceActivityEnable)
+            if (!DeviceParameters.IsSendingDeviceActivityEnabled)
             {
                 return;
             }

@@ -40,7 +40,7 @@ namespace FocusBox.Data
                 try
                 {
                     var authResult = await this.Database.Authenticate();
-                    if (authResult != AuthenticationResult.Success)
+                    if (authResult != AuthorizationResult.Successful)
                     {
                         // Don't retry if we could not authenticate
                         return response;

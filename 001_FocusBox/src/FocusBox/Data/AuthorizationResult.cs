@@ -4,7 +4,6 @@ namespace FocusBox.Data
     {
         InProgress,
         Successful,
-        Success = Successful,
         UnfinishedAuthorization,
         Failure
     }

@@ -67,16 +67,13 @@ namespace FocusBox.Data
         private static int GetChunkLengthSeconds(ChunkType chunkType, int plusFiveLengthMinutes,
             int plusFiveCount, int idleChunkSeconds, int focusedChunkMinutes)
         {
-            int length;
             switch (chunkType)
             {
                 case ChunkType.Idle:
-                    length = idleChunkSeconds;
-                    return length;
+                    return idleChunkSeconds;
                 case ChunkType.Focused:
                 case ChunkType.Distracted:
-                    length = 60 * (focusedChunkMinutes + (plusFiveLengthMinutes * plusFiveCount));
-                    return length;
+                    return 60 * (focusedChunkMinutes + (plusFiveLengthMinutes * plusFiveCount));
             }
 
             return 0;

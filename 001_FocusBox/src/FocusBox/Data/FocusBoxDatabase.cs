@@ -917,7 +917,7 @@ namespace FocusBox.Data
                 "sid:00000000000000000000000000000000", StringComparison.InvariantCultureIgnoreCase);
             if (isZeroSidUser == true)
             {
-                LogZerroSid();
+                LogZeroSid();
             }
             bool needClearData = IsUnfinishedAuthorization(azureMobileServiceAuthResult.AuthException);
             if (isZeroSidUser == true || needClearData)
@@ -950,7 +950,7 @@ namespace FocusBox.Data
                        || exception.Message.ToLowerInvariant().Contains("authentication is already in progress."));
         }
 
-        private void LogZerroSid()
+        private void LogZeroSid()
         {
             var exception = new ZeroSidException("Can't authorize with zero sid");
             CurrentApp.LogError(exception, sync: true);
@@ -1131,7 +1131,7 @@ namespace FocusBox.Data
             {
                 T result = jObjects == null || jObjects.Count < 1 || string.IsNullOrEmpty((string)jObjects[0]["id"])
                            ? default(T)
-                           : (T)Convert.ChangeType(jObjects[0].ToObject<T>(), typeof(T));
+                           : jObjects[0].ToObject<T>();
 
                 return result;
             }

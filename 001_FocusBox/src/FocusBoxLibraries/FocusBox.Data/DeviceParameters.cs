@@ -30,7 +30,7 @@ namespace FocusBox.Data
         private const string AuthTokenKey = "authtoken";
         private const string MasterStepKey = "masterstep";
 
-        private const float MasterStepDefault = 0f;
+        private const float ReminderHoursBeforeScheduledContextDefault = 0f;
 
         private const string AppCultureInfoKey = "applanguage";
         private const string AppCultureInfoDefault = "en";
@@ -259,15 +259,15 @@ namespace FocusBox.Data
             set { Properties.AddOrUpdateValue(ScheduledContextStartTimeKey, value == null ? string.Empty : value.Value.ToString(CultureInfo.InvariantCulture)); }
         }
 
-        public static float ReminderMinutesBeforeScheduledContext
+        public static float ReminderHoursBeforeScheduledContext
         {
-            get { return Properties.GetValueOrDefault(ScheduledContextReminderStartTimeKey, MasterStepDefault); }
+            get { return Properties.GetValueOrDefault(ScheduledContextReminderStartTimeKey, ReminderHoursBeforeScheduledContextDefault); }
             set { Properties.AddOrUpdateValue(ScheduledContextReminderStartTimeKey, value); }
         }
 
         public static TimeSpan ReminderTimeSpanBeforeScheduledContext
         {
-            get { return new TimeSpan(0, 0, (int)(3600 * ReminderMinutesBeforeScheduledContext)); }
+            get { return new TimeSpan(0, 0, (int)(3600 * ReminderHoursBeforeScheduledContext)); }
         }
 
         public static List<float> StartTimeReminderTimeSpans = new List<float> { 0, 0.5f, 1, 2, 3 };
@@ -276,7 +276,7 @@ namespace FocusBox.Data
         {
             ScheduledContextId = string.Empty;
             ScheduledContextStartTime = null;
-            ReminderMinutesBeforeScheduledContext = 0;
+            ReminderHoursBeforeScheduledContext = 0;
         }
 
         public static bool IsScheduledContextExists
@@ -295,7 +295,7 @@ namespace FocusBox.Data
 
         public static bool IsDebugMode=false;
 
-        public static bool IsSendingDeviceActivityEnable
+        public static bool IsSendingDeviceActivityEnabled
         {
             get { return Properties.GetValueOrDefault(SendingDeviceActivityKey, true); }
             set { Properties.AddOrUpdateValue(SendingDeviceActivityKey, value); }

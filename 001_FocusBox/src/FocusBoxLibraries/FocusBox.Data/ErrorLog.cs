@@ -22,7 +22,7 @@ namespace FocusBox.Data
                 Id = Guid.NewGuid().ToString("N"),
                 ExceptionDateTime = DateTime.Now.ToUniversalTime(),
                 ExceptionType = exception.GetType().ToString(),
-                ExceptionMessage = exception.ConvertExeptionToString(),
+                ExceptionMessage = exception.ConvertExceptionToString(),
                 IsInternetConnected = isInternetConnected
             };
         }

@@ -42,9 +42,9 @@ namespace FocusBox.Data.Todo
         protected abstract string TasksUriScheme { get; }
         protected virtual string TaskUpdateRequestType { get; } = "PATCH";
         protected abstract string TaskUpdateUriScheme { get; }
-        protected abstract bool IsReopenReccuringTaskEnabled { get; }
+        protected abstract bool IsReopenRecurringTaskEnabled { get; }
 
-        private int requestTimeoutMillececonds = 15000;
+        private int requestTimeoutMilliseconds = 15000;
 
         protected CancellationTokenSource cancellationTokenSource;
 
@@ -115,7 +115,7 @@ namespace FocusBox.Data.Todo
         {
             try
             {
-                this.cancellationTokenSource = new CancellationTokenSource(this.requestTimeoutMillececonds);
+                this.cancellationTokenSource = new CancellationTokenSource(this.requestTimeoutMilliseconds);
                 return await actionToExecute(cancellationTokenSource.Token);
             }
             catch (Exception ex)
@@ -229,14 +229,14 @@ namespace FocusBox.Data.Todo
         internal virtual async Task<T> TryAuthorizeApplication<T>(Func<Task<T>> onAuthComplete)
         {
             var authenticator = CreateAuthenticator();
-            authenticator.Completed += (o, e) => OnAuthoruzationCompleted(o, e, onAuthComplete);
+            authenticator.Completed += (o, e) => OnAuthorizationCompleted(o, e, onAuthComplete);
             await Task.Delay(1000);
             await OpenAuthUrl(authenticator);
             return default;
         }
 
         /// <param name="onAuthComplete">RUN after savings account</param>
-        protected async void OnAuthoruzationCompleted<T>(object sender, AuthenticatorCompletedEventArgs args, Func<Task<T>> onAuthComplete)
+        protected async void OnAuthorizationCompleted<T>(object sender, AuthenticatorCompletedEventArgs args, Func<Task<T>> onAuthComplete)
         {
             if (args.IsAuthenticated)
             {
@@ -249,7 +249,7 @@ namespace FocusBox.Data.Todo
                 catch (Exception e)
                 {
                     CurrentApp.LogError(e);
-                    App.DisplayAppInfoAlert(IssuesTextResources.Warning, string.Format(IssuesTextResources.Todo_CantAuthFormat + TooltipControl.Support_Contacts, Name), AppResources.Close, "OnAuthoruzationCompleted");
+                    App.DisplayAppInfoAlert(IssuesTextResources.Warning, string.Format(IssuesTextResources.Todo_CantAuthFormat + TooltipControl.Support_Contacts, Name), AppResources.Close, "OnAuthorizationCompleted");
                 }
             }
         }
@@ -267,21 +267,19 @@ namespace FocusBox.Data.Todo
 
         private async Task<bool> TryRefreshAuthToken()
         {
-            if (this.OAuth2Account.Properties.ContainsKey(C.KeyRefreshToken) && this.AppData.IsInternetConnected)
+            if (this.OAuth2Account.Properties.ContainsKey(OAuth2Constants.KeyRefreshToken) && this.AppData.IsInternetConnected)
             {
-                OAuth2Request request;
-                request = CreateRequest(C.RequestMethodPost, new Uri(AccessTokenUri), new Dictionary<string, string>()
+                OAuth2Request request = CreateRequest(OAuth2Constants.RequestMethodPost, new Uri(AccessTokenUri), new Dictionary<string, string>()
                 {
                     { "client_id", ClientId },
                     { "client_secret", ClientSecret },
                     { "grant_type", "refresh_token" },
-                    { "refresh_token", this.OAuth2Account.Properties[C.KeyRefreshToken] }
+                    { "refresh_token", this.OAuth2Account.Properties[OAuth2Constants.KeyRefreshToken] }
                 });
                 if (request == null)
                     return false;
 
-                Response response;
-                response = await request.GetResponseAsync();
+                Response response = await request.GetResponseAsync();
                 if (response == null)
                     return false;
 
@@ -289,9 +287,9 @@ namespace FocusBox.Data.Todo
 
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
-                    App.DisplayAppInfoAlert(IssuesTextResources.Warning, string.Format(IssuesTextResources.Task_CantRefreshTokenCodeFormat + TooltipControl.Support_Contacts, response.StatusCode, Name, responseText), AppResources.Close, C.MethodTryRefreshAuthToken);
-                    this.CurrentApp.LogError(text: $"ResponseText: {responseText ?? C.Null} \n {Name} \t response.StatusCode: {response.StatusCode}");
-                    this.LogTracer.CollectLog($"TryRefreshAuthToken: ResponseText: {responseText ?? C.Null} \t response.StatusCode: {response.StatusCode}");
+                    App.DisplayAppInfoAlert(IssuesTextResources.Warning, string.Format(IssuesTextResources.Task_CantRefreshTokenCodeFormat + TooltipControl.Support_Contacts, response.StatusCode, Name, responseText), AppResources.Close, OAuth2Constants.MethodTryRefreshAuthToken);
+                    this.CurrentApp.LogError(text: $"ResponseText: {responseText ?? OAuth2Constants.Null} \n {Name} \t response.StatusCode: {response.StatusCode}");
+                    this.LogTracer.CollectLog($"TryRefreshAuthToken: ResponseText: {responseText ?? OAuth2Constants.Null} \t response.StatusCode: {response.StatusCode}");
                     return false;
                 }
                 if (responseText == null)
@@ -299,8 +297,8 @@ namespace FocusBox.Data.Todo
 
                 var result = JsonConvert.DeserializeObject<RefreshTokenResponse>(responseText);
 
-                OAuth2Account.Properties[C.KeyToken] = result.access_token;
-                OAuth2Account.Properties[C.KeyExpiresIn] = result.expires_in.ToString();
+                OAuth2Account.Properties[OAuth2Constants.KeyToken] = result.access_token;
+                OAuth2Account.Properties[OAuth2Constants.KeyExpiresIn] = result.expires_in.ToString();
 
                 StoreOAuth2Account();
                 return true;
@@ -443,7 +441,7 @@ namespace FocusBox.Data.Todo
 
         protected virtual async Task<bool> ReopenTask(TodoItem todoItem, CancellationToken cancellationToken)
         {
-            if (todoItem.IsRecurring && !IsReopenReccuringTaskEnabled)
+            if (todoItem.IsRecurring && !IsReopenRecurringTaskEnabled)
                 return false;
 
             var request = GetReopenTaskRequest(todoItem);

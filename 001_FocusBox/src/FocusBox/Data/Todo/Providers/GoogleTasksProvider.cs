@@ -31,7 +31,7 @@ namespace FocusBox.Data.Todo.Providers
         protected override string ListsUri => Configuration["GoogleTasksApiUrl"] + "/tasks/v1/users/@me/lists";
         protected override string TasksUriScheme => Configuration["GoogleTasksApiUrl"] + "/tasks/v1/lists/{0}/tasks";
         protected override string TaskUpdateUriScheme => Configuration["GoogleTasksApiUrl"] + "/tasks/v1/lists/{0}/tasks/{1}";
-        protected override bool IsReopenReccuringTaskEnabled => true;
+        protected override bool IsReopenRecurringTaskEnabled => true;
 
         protected override async Task<IEnumerable<TodoList>> GetLists(CancellationToken cancellationToken)
         {

@@ -31,7 +31,7 @@ namespace FocusBox.Data.Todo.Providers
         protected override string ListsUri => Configuration["MicrosoftGraphUrl"] + "/beta/me/outlook/taskFolders";
         protected override string TasksUriScheme => Configuration["MicrosoftGraphUrl"] + "/beta/me/outlook/taskFolders/{0}/tasks";
         protected override string TaskUpdateUriScheme => Configuration["MicrosoftGraphUrl"] + "/beta/me/outlook/tasks/{0}";
-        protected override bool IsReopenReccuringTaskEnabled => false;
+        protected override bool IsReopenRecurringTaskEnabled => false;
 
         protected override async Task<IEnumerable<TodoList>> GetLists(CancellationToken cancellationToken)
         {

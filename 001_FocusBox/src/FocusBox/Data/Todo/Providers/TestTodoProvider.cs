@@ -35,7 +35,7 @@ namespace FocusBox.Data.Todo.Providers
         protected override string ListsUri => string.Empty;
         protected override string TasksUriScheme => string.Empty;
         protected override string TaskUpdateUriScheme => string.Empty;
-        protected override bool IsReopenReccuringTaskEnabled => true;
+        protected override bool IsReopenRecurringTaskEnabled => true;
 
         public override bool IsAuthenticated => true;
 

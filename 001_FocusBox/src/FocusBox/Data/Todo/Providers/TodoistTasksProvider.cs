@@ -32,7 +32,7 @@ namespace FocusBox.Data.Todo.Providers
         protected override string TasksUriScheme => Configuration["TodoistApiUrl"] + "/rest/v2/tasks?project_id={0}";
         protected override string TaskUpdateRequestType => "POST";
         protected override string TaskUpdateUriScheme => Configuration["TodoistApiUrl"] + "/rest/v2/tasks/{0}/{1}";
-        protected override bool IsReopenReccuringTaskEnabled => false;
+        protected override bool IsReopenRecurringTaskEnabled => false;
 
         protected override async Task<IEnumerable<TodoList>> GetLists(CancellationToken cancellationToken)
         {

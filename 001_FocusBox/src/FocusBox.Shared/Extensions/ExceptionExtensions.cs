@@ -5,31 +5,31 @@ namespace FocusBox.Extensions
     /// <summary>
     /// расширение исключений
     /// </summary>
-    public static class ExceptionExtention
+    public static class ExceptionExtensions
     {
         /// <summary>
         /// Вернуть строковое представление исключения
         /// </summary>
-        /// <param name="exeption"></param>
+        /// <param name="exception"></param>
         /// <returns></returns>
-        public static string ConvertExeptionToString(this Exception exeption)
+        public static string ConvertExceptionToString(this Exception exception)
         {
             var maxLength = 10000;
             var exceptionString = new System.Text.StringBuilder("Exception: ");
-            exceptionString.AppendLine(exeption.GetType().FullName);
-            exceptionString.AppendLine(exeption.Message);
+            exceptionString.AppendLine(exception.GetType().FullName);
+            exceptionString.AppendLine(exception.Message);
             exceptionString.AppendLine("StackTrace: ");
-            var stackTrace = exeption.StackTrace?.Length > maxLength / 2 ? exeption.StackTrace.Substring(0, maxLength / 2) : exeption.StackTrace;
+            var stackTrace = exception.StackTrace?.Length > maxLength / 2 ? exception.StackTrace.Substring(0, maxLength / 2) : exception.StackTrace;
             exceptionString.AppendLine(stackTrace);
-            var inner = exeption.InnerException;
+            var inner = exception.InnerException;
             while (inner != null && exceptionString.Length < maxLength)
             {
                 exceptionString.AppendLine("InnerException: ");
                 exceptionString.AppendLine(inner.GetType().FullName);
                 exceptionString.AppendLine(inner.Message);
                 exceptionString.AppendLine("StackTrace: ");
-                var remainingStackTraceLenght = Math.Max(0, maxLength - exceptionString.Length);
-                stackTrace = inner.StackTrace?.Length > remainingStackTraceLenght ? inner.StackTrace?.Substring(0, remainingStackTraceLenght) : inner.StackTrace;
+                var remainingStackTraceLength = Math.Max(0, maxLength - exceptionString.Length);
+                stackTrace = inner.StackTrace?.Length > remainingStackTraceLength ? inner.StackTrace?.Substring(0, remainingStackTraceLength) : inner.StackTrace;
                 exceptionString.AppendLine(stackTrace);
                 inner = inner.InnerException;
             }

@@ -3,7 +3,7 @@ namespace FocusBox.Utils
     /// <summary>
     /// Constants of the OAuth2 requests.
     /// </summary>
-    public static class C
+    public static class OAuth2Constants
     {
         public const string KeyToken = "access_token";
         public const string KeyRefreshToken = "refresh_token";
