@@ -26,7 +26,10 @@ namespace FocusBox.Tests
             ViewModel.AppData.CurrentTimeOffset = ViewModel.AppData.Now.Date.AddDays(1).AddHours(1) - DateTime.Now;
             PackBox();
 
-            WaitFor(() => AppData.Dashboard.Current.DateFrom == ViewModel.AppData.Now.Date, "the new day period");
+            // the new day's boxes are loaded and the dashboard redrawn (which closes the history) before the history opens
+            WaitFor(() => AppData.Dashboard.Current.DateFrom == ViewModel.AppData.Now.Date
+                && AppData.Dashboard.Current.DordaliaItems?.Count == 1
+                && AppData.Dashboard.Current.DordaliaItems[0].Time >= ViewModel.AppData.Now.Date, "the new day's boxes");
             Tap("HistoryButton");
             WaitFor(() => Texts(Find("HistoryContainer")).Contains("+100"), "the packed box in the history");
             Assert.Single(Texts(Find("HistoryContainer")), t => t == "+100");
