@@ -8,7 +8,7 @@ namespace FocusBox.Controls {
     public partial class BlockUIFrame : Frame {
         public static readonly BindableProperty BlockTypeProperty =
       BindableProperty.Create(nameof(BlockType), typeof(BlockType),
-      typeof(BlockUIFrame), propertyChanged: OnBlockTypeChanging, defaultValue: BlockType.None);
+      typeof(BlockUIFrame), propertyChanged: OnBlockTypeChanged, defaultValue: BlockType.None);
 
         ViewModel.AppData AppData { get { return (Xamarin.Forms.Application.Current as App)?.AppData; } }
 
@@ -17,14 +17,14 @@ namespace FocusBox.Controls {
             set { SetValue(BlockTypeProperty, value); }
         }
 
-        static void OnBlockTypeChanging(BindableObject bindable, object oldValue, object newValue) {
+        static void OnBlockTypeChanged(BindableObject bindable, object oldValue, object newValue) {
             var blockItem = bindable as BlockUIFrame;
-            var oldValue2 = (BlockType)oldValue;
-            var value = (BlockType)newValue;
+            var oldBlockType = (BlockType)oldValue;
+            var newBlockType = (BlockType)newValue;
 
-            if (value == oldValue2) return;
+            if (newBlockType == oldBlockType) return;
 
-            switch (value) {
+            switch (newBlockType) {
                 case BlockType.Loading:
                     blockItem.CancelMessage.IsVisible = false;
                     blockItem.WaitMessage.Text = AppResources.Loading;

@@ -10,7 +10,7 @@ namespace FocusBox.TestsHelpers
     public class BoxHelper
     {
         const int minutesBetweenChunksMax = 10;
-        const int minutesInDay = 5 * 60;
+        const int chunkMinutesPerDay = 5 * 60;
         const int startDayMinuteMin = 6 * 60;
         const int startDayMinuteMax = 10 * 60;
 
@@ -55,7 +55,7 @@ namespace FocusBox.TestsHelpers
             var dayCount = (Focused *settings.FocusedChunkMinutes
                             + Distracted * settings.DistractedChunkMinutes
                             + Idle * settings.IdleChunkMinutes) 
-                           / minutesInDay;
+                           / chunkMinutesPerDay;
             
             var random = new Random();
             var beginTime = StartDate ?? AppData.Now.AddDays(1 - dayCount).Date.AddMinutes(random.Next(startDayMinuteMin, startDayMinuteMax));
@@ -107,7 +107,7 @@ namespace FocusBox.TestsHelpers
                 var chunk = Data.Chunk.Create(type, Context, beginTime, endTime, idleChunkSeconds, focusedChunkMinutes);
                 await appData.SaveLocal(chunk);
                 dayChunkMinutes += (int)chunkLength.TotalMinutes;
-                if (dayChunkMinutes > minutesInDay)
+                if (dayChunkMinutes > chunkMinutesPerDay)
                 {
                     beginTime = beginTime.AddDays(1).Date.AddMinutes(random.Next(startDayMinuteMin, startDayMinuteMax));
                     dayChunkMinutes = 0;

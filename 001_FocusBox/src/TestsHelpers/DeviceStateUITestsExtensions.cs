@@ -39,7 +39,7 @@ namespace FocusBox.TestsHelpers
             }
             else
             {
-                DeviceParamatersUITests.ForceSetDeviceId(SecondDeviceState.Id);
+                DeviceParametersUITests.ForceSetDeviceId(SecondDeviceState.Id);
             }
             
             DeviceStateFullCopy(SecondDeviceState, currentDeviceState);
@@ -74,7 +74,7 @@ namespace FocusBox.TestsHelpers
             }
             DeviceStateFullCopy(currentDeviceState, SecondDeviceState);
             DeviceStateFullCopy(FirstDeviceState, currentDeviceState);
-            DeviceParamatersUITests.ForceSetDeviceId(FirstDeviceState.Id);
+            DeviceParametersUITests.ForceSetDeviceId(FirstDeviceState.Id);
             var json = JsonConvert.SerializeObject(SecondDeviceState, Formatting.Indented);
             AppData.RegisterSessionEvent("SecondDevice: " + json);
             json = JsonConvert.SerializeObject(currentDeviceState, Formatting.Indented);

@@ -82,7 +82,7 @@ namespace FocusBox.ViewModel
 
         internal bool IsTimeToStartScheduledContext => Now >= DeviceParameters.ScheduledContextStartTime;
 
-        internal bool IsAppSyncRunning => Dashboard.IsSyncRunning || ResumeManager.Instance.IsResumeRuning;
+        internal bool IsAppSyncRunning => Dashboard.IsSyncRunning || ResumeManager.Instance.IsResumeRunning;
 
         internal bool IsTimerWhithoutBreaksEnabledFromStore { get; set; } = true;
 
@@ -179,7 +179,7 @@ namespace FocusBox.ViewModel
                     case TimerState.Packing:
                         break;
                     case TimerState.Idle:
-                        if (isBoxCompleted && Settings.IdleReminder != 0)
+                        if (isBoxCompleted && Settings.IdleReminder != ReminderType.Disabled)
                         {
                             App.PlaySound(SoundType.IdleReminder, Timer.IsTimerMute);
                         }
@@ -322,7 +322,7 @@ namespace FocusBox.ViewModel
             if (result != AuthorizationResult.Successful)
             {
                 var isUnfinishedAuthorization = result == AuthorizationResult.UnfinishedAuthorization;
-                var signInIssueMessage = Device.RuntimePlatform == Device.UWP & isUnfinishedAuthorization ?
+                var signInIssueMessage = Device.RuntimePlatform == Device.UWP && isUnfinishedAuthorization ?
                     IssuesTextResources.Auth_Issue_Message_UWP : IssuesTextResources.Auth_Issue_Message;
                 await App.DisplayAppInfoAlert(IssuesTextResources.Issue_Title, signInIssueMessage, AppResources.GotIt, "TrySignIn");
                 return false;
@@ -346,7 +346,7 @@ namespace FocusBox.ViewModel
         {
             if (DeviceParameters.IsLoggedIn && DeviceParameters.IsPurchaseImplemented)
             {
-                if (Dashboard.IsSyncRunning || ResumeManager.Instance.IsResumeRuning)
+                if (Dashboard.IsSyncRunning || ResumeManager.Instance.IsResumeRunning)
                 {
                     await App.DisplayAppInfoAlert(AppResources.SyncDialog_Title, AppResources.SyncDialog_Message, AppResources.Sure, "RestorePurchaseAndSyncData");
                     return;
@@ -382,7 +382,7 @@ namespace FocusBox.ViewModel
 
             if (!featureManager.FeatureIsActive(Feature.Synchronization)) return;
 
-            if (Dashboard.IsSyncRunning || ResumeManager.Instance.IsResumeRuning)
+            if (Dashboard.IsSyncRunning || ResumeManager.Instance.IsResumeRunning)
             {
                 await App.DisplayAppInfoAlert(AppResources.SyncDialog_Title, AppResources.SyncDialog_Message, AppResources.Sure, "TrySyncAndLoadData");
                 return;
@@ -464,7 +464,7 @@ namespace FocusBox.ViewModel
             await LoadProgressData();
         }
 
-        public void SetTimerModelFromSettings(bool IsChangedBuyUser = false)
+        public void SetTimerModelFromSettings(bool isChangedByUser = false)
         {
             var TraceMessage = string.Empty;
             switch (Timer)
@@ -485,7 +485,7 @@ namespace FocusBox.ViewModel
                     break;
             }
 
-            if (IsChangedBuyUser && !string.IsNullOrEmpty(TraceMessage))
+            if (isChangedByUser && !string.IsNullOrEmpty(TraceMessage))
             { App.TraceCustomEvent(TraceMessage); }
 
         }
@@ -1056,7 +1056,7 @@ namespace FocusBox.ViewModel
             string deviceName = AppResources.this_device;
             bool lastActiveDeviceIsNotCurrent = false;
             RegisterSessionEvent($"IsLoggedIn: {DeviceParameters.IsLoggedIn}, IsSyncDeviceStateEnabled: {Settings.IsSyncDeviceStateEnabled}, forceSyncOtherDevices: {forceSyncOtherDevices}");
-            if (DeviceParameters.IsLoggedIn && (Settings.IsSyncDeviceStateEnabled | forceSyncOtherDevices))
+            if (DeviceParameters.IsLoggedIn && (Settings.IsSyncDeviceStateEnabled || forceSyncOtherDevices))
             {
                 var mostRecentlyActiveDeviceState = await database.GetLastActiveDeviceFromCloud();
                 if (mostRecentlyActiveDeviceState == null)
@@ -1069,7 +1069,7 @@ namespace FocusBox.ViewModel
                 RegisterSessionEvent("Most recent device is " + mostRecentlyActiveDeviceState.DisplayName + ", id " + mostRecentlyActiveDeviceState.Id);
                 lastActiveDeviceIsNotCurrent = DeviceParameters.DeviceId != mostRecentlyActiveDeviceState.DeviceId;
                 RegisterSessionEvent($"lastActiveDeviceIsNotCurrent: {lastActiveDeviceIsNotCurrent}");
-                if (lastActiveDeviceIsNotCurrent | forceSyncOtherDevices)
+                if (lastActiveDeviceIsNotCurrent || forceSyncOtherDevices)
                 {
                     RegisterSessionEvent("Recent device Id is different from current");
                     // Restore database and UI elements

@@ -61,8 +61,7 @@ namespace FocusBox.ViewModel
             var result = new List<ContextModel>(contexts.Count);
             foreach (var dbContext in contexts)
             {
-                var context = dashboard.GetContextModel(dbContext);
-                result.Add(context);
+                result.Add(dashboard.GetContextModel(dbContext));
             }
             return result;
         }

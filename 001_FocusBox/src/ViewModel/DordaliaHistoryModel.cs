@@ -26,7 +26,7 @@ namespace FocusBox.ViewModel
 
         public bool NoChunks => DordaliaItems.Count == 0;
 
-        public IEnumerable<ContextModel> FocusedContext => AppData.Dashboard.FocusContexts;
+        public IEnumerable<ContextModel> FocusContexts => AppData.Dashboard.FocusContexts;
 
         private AppData AppData => (Application.Current as App)?.AppData;
 
@@ -45,7 +45,7 @@ namespace FocusBox.ViewModel
             }
         }
 
-        public async Task MoveChunkToContex(DordaliaItem item, ContextModel context)
+        public async Task MoveChunkToContext(DordaliaItem item, ContextModel context)
         {
             await AppData.MoveChunkToContextLocal(item, context);
             Refresh(item);

@@ -31,7 +31,7 @@ namespace FocusBox.ViewModel
         {
         }
 
-        public bool IsResumeRuning { get; private set; }
+        public bool IsResumeRunning { get; private set; }
 
         private AppData AppData => (Application.Current as App)?.AppData;
 
@@ -92,7 +92,7 @@ namespace FocusBox.ViewModel
         public async Task AddChunksCreatedDuringSleep(TimerStateChange change)
         {
             var appData = AppData;
-            IsResumeRuning = true;
+            IsResumeRunning = true;
             try
             {
                 foreach (var chunk in change.ChunksToAdd)
@@ -105,7 +105,7 @@ namespace FocusBox.ViewModel
             }
             finally
             {
-                IsResumeRuning = false;
+                IsResumeRunning = false;
             }
             await appData.SendDeviceActivity();
         }
@@ -144,12 +144,12 @@ namespace FocusBox.ViewModel
         public async void HandleResumeFromTimer()
         {
             var appData = AppData;
-            if (IsResumeRuning || !DeviceParameters.IsLoggedIn || !appData.Settings.IsSyncDeviceStateEnabled)
+            if (IsResumeRunning || !DeviceParameters.IsLoggedIn || !appData.Settings.IsSyncDeviceStateEnabled)
             {
                 return;
             }
 
-            IsResumeRuning = true;
+            IsResumeRunning = true;
             try
             {
                 if (await appData.LoadLastActiveDeviceData())
@@ -168,7 +168,7 @@ namespace FocusBox.ViewModel
             }
             finally
             {
-                IsResumeRuning = false;
+                IsResumeRunning = false;
             }
         }
     }

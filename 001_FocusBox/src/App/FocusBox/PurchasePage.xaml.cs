@@ -58,7 +58,7 @@ namespace FocusBox
             ProductLoadingActivityIndicator.IsVisible = false;
 
             ProductCarousel.UpdateIsAnyProductBoughtFlag();
-            UpdateProductsControlsAndShowPorductsCarousel();
+            UpdateProductsControlsAndShowProductsCarousel();
             ProductCarousel.PositionChanged += ProductCarousel_PositionChanged;
 
             if (selectedFeature == Feature.Tasks)
@@ -70,7 +70,7 @@ namespace FocusBox
                 });
             }
 
-            PeriodSelector.OnSegmentSelected += SwitсhPeriod;
+            PeriodSelector.OnSegmentSelected += SwitchPeriod;
         }
 
         private void ShowCarouselViewWithAnimation()
@@ -81,7 +81,7 @@ namespace FocusBox
             ProductCarousel.FadeTo(1, AnimationDurationMilliseconds, Easing.SpringIn);
         }
 
-        private void UpdateProductsControlsAndShowPorductsCarousel()
+        private void UpdateProductsControlsAndShowProductsCarousel()
         {
             ProductSelectorUnderLine.Opacity = 0;
             ProductSelectorUnderLine.FadeTo(1, AnimationDurationMilliseconds, Easing.SpringIn);
@@ -110,10 +110,10 @@ namespace FocusBox
             await AppData.CheckDordaliaStoreVersion();
         }
 
-        private void SwitсhPeriod(object sender, SegmentSelectEventArgs e)
+        private void SwitchPeriod(object sender, SegmentSelectEventArgs e)
         {
             PurchaseModel.PeriodType = e.NewValue == 0 ? PeriodType.Month : PeriodType.Year;
-            UpdateProductsControlsAndShowPorductsCarousel();
+            UpdateProductsControlsAndShowProductsCarousel();
             OnSizeChanged(this, new EventArgs());
         }
 

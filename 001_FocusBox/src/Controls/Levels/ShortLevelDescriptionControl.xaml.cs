@@ -28,7 +28,7 @@ namespace FocusBox.Controls.Levels
 
 
 
-        private void NotVisibleLable_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void NotVisibleLabel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             OnPropertyChanged(nameof(PointsToEndLevel)); 
         }

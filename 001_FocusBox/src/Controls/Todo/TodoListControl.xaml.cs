@@ -49,8 +49,8 @@ namespace FocusBox.Controls.Todo
                 return;
             }
 
-            var sortOrder = this.TotoItemsList.Children.Count > 0
-                ? ((this.TotoItemsList.Children[this.TotoItemsList.Children.Count - 1]).BindingContext as TodoItem).SortOrder + 1
+            var sortOrder = this.TodoItemsList.Children.Count > 0
+                ? ((this.TodoItemsList.Children[this.TodoItemsList.Children.Count - 1]).BindingContext as TodoItem).SortOrder + 1
                 : 1;
 
             var todoItem = new TodoItem
@@ -62,7 +62,7 @@ namespace FocusBox.Controls.Todo
                 SortOrder = sortOrder
             };
 
-            TotoItemsList.Children.Add(new TodoListItemControl(Context, todoItem, dashboardGrid));
+            TodoItemsList.Children.Add(new TodoListItemControl(Context, todoItem, dashboardGrid));
             this.TodoItemName.Text = "";
             if (this._validationLabel != null)
             {
@@ -111,7 +111,7 @@ namespace FocusBox.Controls.Todo
 
         public void RenderTodoItem(TodoItem todoItem)
         {
-            TotoItemsList.Children.Add(new TodoListItemControl(Context, todoItem, dashboardGrid
+            TodoItemsList.Children.Add(new TodoListItemControl(Context, todoItem, dashboardGrid
 ));
         }
     }

@@ -461,7 +461,7 @@ namespace FocusBox.Controls.Tooltips
         public void AddSupportInfoControl(string beginText = null)
         {
             Label supportContacts = new Label();
-            supportContacts.FontSize = 13;
+            supportContacts.FontSize = defaultBodyFontSize;
             supportContacts.FormattedText = GetSupportInfoLabel(beginText);
             AddControl(supportContacts);
         }
@@ -574,7 +574,7 @@ namespace FocusBox.Controls.Tooltips
                         button2Text = TooltipResources.CompleteStep_CONTINUE;
                         control.AddMainButton(button2Text, Colors.MainButtonColor, () =>
                                                                                        {
-                                                                                           timerModel.Page?.CopmleteStepAndContinueBreak();
+                                                                                           timerModel.Page?.CompleteStepAndContinueBreak();
                                                                                            control.Hide();
                                                                                        });
                     }

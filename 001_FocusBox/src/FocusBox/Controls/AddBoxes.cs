@@ -47,7 +47,7 @@ namespace FocusBox.Controls
             saveButton.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(Save) });
 
             AddField(XAMLResources.Chunk_ContextName, contextPicker, "SettingsPicker");
-            AddField(XAMLResources.Chunk_ResutivityType, chunkTypePicker, "SettingsPicker");
+            AddField(XAMLResources.Chunk_ResultType, chunkTypePicker, "SettingsPicker");
             AddField(XAMLResources.Chunk_StartTime, startTimePicker, "SettingsTimePicker");
             saveButton.SetDynamicResource(StyleProperty, "SaveButton");
             Children.Add(saveButton);

@@ -22,7 +22,7 @@ namespace FocusBox
 			DordaliaHistoryModel = dordaliaHistoryModel;
 			InitializeComponent();
 			Title = AppResources.Chunk_Title;
-			ListOfContextsPicker.ItemsSource = DordaliaHistoryModel.FocusedContext.Where(x => !x.Id.Equals(dordaliaItem.ContextId, StringComparison.InvariantCultureIgnoreCase)).ToList();
+			ListOfContextsPicker.ItemsSource = DordaliaHistoryModel.FocusContexts.Where(x => !x.Id.Equals(dordaliaItem.ContextId, StringComparison.InvariantCultureIgnoreCase)).ToList();
 
 			DependencyService.Get<Dependencies.IFirebase>().SetScreenView(GetType().Name);
 		}
@@ -50,7 +50,7 @@ namespace FocusBox
 			if (confirmMove)
 			{
 				var selectedContext = (sender as Picker).SelectedItem as ContextModel;
-				await DordaliaHistoryModel.MoveChunkToContex(CurrentDordaliaItem, selectedContext);
+				await DordaliaHistoryModel.MoveChunkToContext(CurrentDordaliaItem, selectedContext);
 				await Navigation.PopAsync();
 				App.TraceCustomEvent("ChunkMoved");
 			}

@@ -58,7 +58,7 @@ namespace FocusBox
             };
         }
 
-        private void AlignSingInButtonWidthToWidthest()
+        private void AlignSignInButtonWidthToWidest()
         {
             var maxWidth = providerButtonList.Max(b => b.Width);
             providerButtonList.ForEach(b => b.WidthRequest = maxWidth);
@@ -67,7 +67,7 @@ namespace FocusBox
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            AlignSingInButtonWidthToWidthest();
+            AlignSignInButtonWidthToWidest();
         }
 
         private void InitSubscriptionUI()

@@ -49,7 +49,7 @@ namespace FocusBox.ViewModel
 
         void SetPage(TimerPage page);
 
-        void StartTimer(TimerState TimerState, DateTime TimerStartTime, double? overridenChunkLengthMinutes = null, bool isStartByUser = true);
+        void StartTimer(TimerState TimerState, DateTime TimerStartTime, double? overriddenChunkLengthMinutes = null, bool isStartByUser = true);
 
         void StartUserBreak(double breakLength);
 

@@ -75,7 +75,7 @@ namespace FocusBox.ViewModel
 
         #region LogicStages
 
-        public void StartTimer(TimerState timerState, DateTime startTime, double? overridenChunkLengthMinutes = null, bool isStartByUser = true)
+        public void StartTimer(TimerState timerState, DateTime startTime, double? overriddenChunkLengthMinutes = null, bool isStartByUser = true)
         {
             AppData.RegisterSessionEvent(); // start page reload
             var context = CurrentContext;
@@ -99,8 +99,8 @@ namespace FocusBox.ViewModel
 
             AdjustBreaksState();
 
-            ChunkLength = overridenChunkLengthMinutes.HasValue
-                            ? TimeSpan.FromMinutes(overridenChunkLengthMinutes.Value)
+            ChunkLength = overriddenChunkLengthMinutes.HasValue
+                            ? TimeSpan.FromMinutes(overriddenChunkLengthMinutes.Value)
                             : Settings.GetChunkLength(TimerState, ShortBreakStreak);
             OnTimerConditionsPropertyChanged();
 
@@ -165,13 +165,12 @@ namespace FocusBox.ViewModel
                 var chunkEndTime = startTime + ChunkLength;
 
                 var nextTimerState = Flow.GetNextTimerStateForTimeout(initialTimerState);
-                TimeSpan? newChunkLength = Settings.GetChunkLength(nextTimerState);
                 var timerStateChange = ResumeManager.Instance.GetStateChange(CurrentContext, DeviceState, Settings);
                 bool isNeedToAddBox = timerStateChange.ChunksToAdd.Count > 0;
 
-                AppData.RegisterSessionEvent($"isNeedToAddBox, IsResumeRuning values: {isNeedToAddBox}, {ResumeManager.Instance.IsResumeRuning}");
-                AppData.LogTracer.CollectLog($"isNeedToAddBox, IsResumeRuning values: {isNeedToAddBox}, {ResumeManager.Instance.IsResumeRuning}");
-                if (ResumeManager.Instance.IsResumeRuning & isNeedToAddBox && Settings.IsSyncDeviceStateEnabled)
+                AppData.RegisterSessionEvent($"isNeedToAddBox, IsResumeRunning values: {isNeedToAddBox}, {ResumeManager.Instance.IsResumeRunning}");
+                AppData.LogTracer.CollectLog($"isNeedToAddBox, IsResumeRunning values: {isNeedToAddBox}, {ResumeManager.Instance.IsResumeRunning}");
+                if (ResumeManager.Instance.IsResumeRunning && isNeedToAddBox && Settings.IsSyncDeviceStateEnabled)
                 {
                     SuspendTick();
 
@@ -194,8 +193,8 @@ namespace FocusBox.ViewModel
 
                 var chunkData = new ChunkData(this, chunkEndTime, initialTimerState);
 
-                bool isNetworkSuccess = diff < 3; // if suspended by OS - "offline"
-                AppData.FinishChunkByTimeout(chunkData, isNetworkSuccess);
+                bool isChunkFinishedNow = diff < 3; // if suspended by OS - "offline"
+                AppData.FinishChunkByTimeout(chunkData, isChunkFinishedNow);
 
                 StartTimer(nextTimerState, chunkEndTime, null, false);
             }

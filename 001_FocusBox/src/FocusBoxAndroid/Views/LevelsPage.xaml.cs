@@ -68,7 +68,7 @@ namespace FocusBox
 
             App.TraceCustomEvent($"Level_{level.Order}_Opened");
 
-            DependencyService.Get<IFirebase>().SetScreenView($"{this.GetType().Name + level.Order}");
+            DependencyService.Get<IFirebase>().SetScreenView(this.GetType().Name + level.Order);
         }
     }
 }

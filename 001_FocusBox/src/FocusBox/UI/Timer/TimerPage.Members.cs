@@ -176,7 +176,7 @@ namespace FocusBox
             }
         }
 
-        public async void CopmleteStepAndContinueBreak()
+        public async void CompleteStepAndContinueBreak()
         {
             await CompleteStep();
             ConfigureButtons(Timer.TimerState);
@@ -300,7 +300,7 @@ namespace FocusBox
             BlockUI();
             Device.StartTimer(TimeSpan.FromSeconds(1), () =>
             {
-                if (ResumeManager.Instance.IsResumeRuning)
+                if (ResumeManager.Instance.IsResumeRunning)
                 {
                     return true;
                 }
@@ -313,17 +313,17 @@ namespace FocusBox
         private void SetLightVisibility(TimerState newState)
         {
             PackingLight.IsVisible = newState == TimerState.Packing;
-            if (!PackingLight.IsVisible || isLigthBlinking)
+            if (!PackingLight.IsVisible || isLightBlinking)
             {
                 return;
             }
 
-            isLigthBlinking = true;
+            isLightBlinking = true;
             Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
             {
-                isLigthBlinking = PackingLight.IsVisible && Timer.TimerState == TimerState.Packing;
-                PackingLight.Opacity = PackingLight.Opacity < 1 || !isLigthBlinking ? 1 : 0.2;
-                return isLigthBlinking;
+                isLightBlinking = PackingLight.IsVisible && Timer.TimerState == TimerState.Packing;
+                PackingLight.Opacity = PackingLight.Opacity < 1 || !isLightBlinking ? 1 : 0.2;
+                return isLightBlinking;
             });
         }
 

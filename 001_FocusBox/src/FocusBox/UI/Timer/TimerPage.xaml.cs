@@ -25,7 +25,7 @@ namespace FocusBox
     {
         #region Fields
         private UnfreezeTimerStackLayout unfreezeTimerStack;
-        private bool isLigthBlinking = false;
+        private bool isLightBlinking = false;
         private FallingImagesAnimation _animation;
         public ITimerModel ExampleModel;
         private LoadingFrame _syncFrame = null;
@@ -65,8 +65,8 @@ namespace FocusBox
         {
             var location = 100 + ChunksStackLayout.Children.Count * 28;
             bool isOverflow = location > ChunksStackLayout.Width;
-            bool isViewAvaliable = ChunksStackLayout.Width > 0;
-            if (isOverflow && isViewAvaliable)
+            bool isViewAvailable = ChunksStackLayout.Width > 0;
+            if (isOverflow && isViewAvailable)
             {
                 await ChunksStackLayout.TranslateTo(
                     -(location - ChunksStackLayout.Width),
@@ -95,8 +95,8 @@ namespace FocusBox
 
             ChunksStackLayout.Children.Add(stackIcon);
 
-            var afterMouveMarginStackIconChunk = stackIcon.GetScreenCoordinates();
-            await stackIcon.MoveTo(afterMouveMarginStackIconChunk);
+            var stackIconScreenCoordinates = stackIcon.GetScreenCoordinates();
+            await stackIcon.MoveTo(stackIconScreenCoordinates);
         }
         #endregion
         #region Properties
@@ -111,7 +111,7 @@ namespace FocusBox
 
 
         public Grid TimerGrid => this.MainGrid;
-        #endregion;
+        #endregion
         #region Constructor
         public TimerPage(ContextModel currentContext) : base()
         {
@@ -273,7 +273,7 @@ namespace FocusBox
             _syncFrame.IsVisible = false;
             RemoveFrameFromMainGrid(_syncFrame);
             ResetAnimation();
-            ConfigureTitleBarAndBackgroung(this.Timer.TimerState);
+            ConfigureTitleBarAndBackground(this.Timer.TimerState);
         }
 
         private void RemoveFrameFromMainGrid(LoadingFrame view)
@@ -299,7 +299,7 @@ namespace FocusBox
 
         public void Activate()
         {
-            if (ResumeManager.Instance.IsResumeRuning)
+            if (ResumeManager.Instance.IsResumeRunning)
             {
                 ShowBackgroundSync();
             }
@@ -338,7 +338,7 @@ namespace FocusBox
         public async Task HandleTimerStateChange(TimerState oldState, TimerState newState)
         {
             ConfigureButtons(newState);
-            ConfigureTitleBarAndBackgroung(newState);
+            ConfigureTitleBarAndBackground(newState);
             SetLightVisibility(newState);
 
             await StateIconsGrid.RotateStateIcons(oldState, newState);
@@ -448,7 +448,7 @@ namespace FocusBox
         }
         #endregion
 
-        #region EventHanlers
+        #region EventHandlers
         protected override bool OnBackButtonPressed()
         {
             HandleStepAndCloseTimer();
@@ -535,16 +535,16 @@ namespace FocusBox
             AppData.LogTracer.CollectLog(Newtonsoft.Json.JsonConvert.SerializeObject("ReturnToDashboardEnd_DeviceState: " + AppData.DeviceState?.ToString()));
         }
         #endregion
-        public void ConfigureTitleBarAndBackgroung(TimerState newState)
+        public void ConfigureTitleBarAndBackground(TimerState newState)
         {
             SetTitle(newState);
-            var tiltleBarColor = newState.GetColor();
-            var backgroundColor = Color.FromRgb((byte)(235 * tiltleBarColor.R), (byte)(235 * tiltleBarColor.G), (byte)(235 * tiltleBarColor.B));
+            var titleBarColor = newState.GetColor();
+            var backgroundColor = Color.FromRgb((byte)(235 * titleBarColor.R), (byte)(235 * titleBarColor.G), (byte)(235 * titleBarColor.B));
             TimerTitleBar.BackgroundColor = backgroundColor;
-            this.BackgroundColor = tiltleBarColor;
+            this.BackgroundColor = titleBarColor;
             if (Device.RuntimePlatform == Device.UWP || Device.RuntimePlatform == Device.Android)
             {
-                App.SetAccentColor(tiltleBarColor, 100);
+                App.SetAccentColor(titleBarColor, 100);
             }
         }
     }

@@ -39,7 +39,7 @@ namespace FocusBox.Controls.Purchase
             }
         }
 
-        private ProductCardView InvisibleСard { get; set; }
+        private ProductCardView InvisibleCard { get; set; }
 
         private readonly int defaultWidth = 338;
 
@@ -52,10 +52,10 @@ namespace FocusBox.Controls.Purchase
                 WidthRequest = defaultWidth;
             }
 
-            UpdateInvisibleProductСard();
+            UpdateInvisibleProductCard();
         }
 
-        private void UpdateInvisibleProductСard()
+        private void UpdateInvisibleProductCard()
         {
             using (new Benchmark())
             {
@@ -65,15 +65,15 @@ namespace FocusBox.Controls.Purchase
                     return;
                 }
 
-                if (InvisibleСard != null)
+                if (InvisibleCard != null)
                 {
-                    MainGrid.Children.Remove(InvisibleСard);
+                    MainGrid.Children.Remove(InvisibleCard);
                 }
 
                 AppData.RegisterSessionEvent("CurrentProductCard " + JsonConvert.SerializeObject(CurrentProductCard));
-                InvisibleСard = new ProductCardView(CurrentProductCard, MainGrid, 0,
+                InvisibleCard = new ProductCardView(CurrentProductCard, MainGrid, 0,
                                                     UpdateIsAnyProductBoughtFlag, GetBoughtProduct, SetBusyFlag);
-                InvisibleСard.Opacity = 0;
+                InvisibleCard.Opacity = 0;
 
                 var dataTrigger = new DataTrigger(typeof(ProductCardView))
                 {
@@ -87,8 +87,8 @@ namespace FocusBox.Controls.Purchase
                     Value = false
                 });
 
-                InvisibleСard.Triggers.Add(dataTrigger);
-                MainGrid.Children.Add(InvisibleСard);
+                InvisibleCard.Triggers.Add(dataTrigger);
+                MainGrid.Children.Add(InvisibleCard);
             }
         }
 
@@ -130,7 +130,7 @@ namespace FocusBox.Controls.Purchase
                     CurrentProductCard.IsAnyProductBought = isAnyProductBought;
                     CurrentProductCard.InvokeOnPropertyChangedForPurchaseFlags();
                     OnPropertyChanged(nameof(CurrentProductCard));
-                    OnPropertyChanged(nameof(InvisibleСard));
+                    OnPropertyChanged(nameof(InvisibleCard));
                 }
             }
         }
@@ -153,7 +153,7 @@ namespace FocusBox.Controls.Purchase
                 currentPosition = value;
                 OnPropertyChanged(nameof(CurrentPosition));
                 PositionChanged?.Invoke(this, currentPosition);
-                UpdateInvisibleProductСard();
+                UpdateInvisibleProductCard();
             }
         }
 
@@ -265,9 +265,9 @@ namespace FocusBox.Controls.Purchase
 
                 var carouselView = bindable as CarouselViewLight;
 
-                if (carouselView.InvisibleСard != null)
+                if (carouselView.InvisibleCard != null)
                 {
-                    carouselView.MainGrid.Children.Remove(carouselView.InvisibleСard);
+                    carouselView.MainGrid.Children.Remove(carouselView.InvisibleCard);
                 }
 
                 carouselView.CarouselGrid.Children.Clear();
@@ -289,7 +289,7 @@ namespace FocusBox.Controls.Purchase
                 }
 
                 carouselView.UpdateIsAnyProductBoughtFlag();
-                carouselView.UpdateInvisibleProductСard();
+                carouselView.UpdateInvisibleProductCard();
             }
         }
 

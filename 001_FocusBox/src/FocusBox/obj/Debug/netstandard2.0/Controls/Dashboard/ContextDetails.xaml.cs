@@ -57,13 +57,13 @@ namespace FocusBox.Controls.Dashboard {
             {
                 this.NoTodoItemsMessage.IsVisible = false;
                 this.NotConnectedMessage.IsVisible = true;
-                this.TotoItemsList.IsVisible = false;
+                this.TodoItemsList.IsVisible = false;
             }
             else
             {
                 this.NotConnectedMessage.IsVisible = false;
-                this.TotoItemsList.IsVisible = true;
-                this.TotoItemsList.Children.Clear();
+                this.TodoItemsList.IsVisible = true;
+                this.TodoItemsList.Children.Clear();
 
                 if (Context.TodoItems != null && Context.TodoItems.Count > 0)
                 {
@@ -80,7 +80,7 @@ namespace FocusBox.Controls.Dashboard {
                         .ThenBy(x => x.DueDate)
                         .ThenByDescending(x => x.CreateDate))
                     {
-                        this.TotoItemsList.Children.Add(new FocusBox.Controls.Todo.TodoListItemControl(Context, todoItem, dashboardGrid));
+                        this.TodoItemsList.Children.Add(new FocusBox.Controls.Todo.TodoListItemControl(Context, todoItem, dashboardGrid));
                     }
                 }
                 else
@@ -90,7 +90,7 @@ namespace FocusBox.Controls.Dashboard {
             }
 
             this.ConnectButton.IsVisible = this.NotConnectedMessage.IsVisible;
-            this.RefreshButton.IsVisible = this.TotoItemsList.IsVisible;
+            this.RefreshButton.IsVisible = this.TodoItemsList.IsVisible;
         }
 
         private List<FocusBox.Data.TodoItem> todoItemsFromProvider = new List<FocusBox.Data.TodoItem>();

@@ -3,7 +3,7 @@ using Plugin.Settings;
 
 namespace FocusBox.TestsHelpers
 {
-    public static class DeviceParamatersUITests
+    public static class DeviceParametersUITests
     {
         public static void ForceSetDeviceId(string deviceId)
         {
