@@ -6,7 +6,6 @@ namespace FocusBox.Model { }
 namespace FocusBox.Model.Base { }
 namespace FocusBox.Model.DordaliaClientModels { }
 namespace FocusBox.Model.DordaliaServiсeModels { }
-namespace FocusBox.Controls.Timer { }
 namespace FocusBox.Controls.Timers { }
 namespace FocusBox.Controls.Chunks { }
 namespace FocusBox.Data.Helpers { }
